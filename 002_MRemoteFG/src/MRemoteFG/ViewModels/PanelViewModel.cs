@@ -1,0 +1,31 @@
+namespace MRemoteWin.ViewModels;
+
+/// <summary>
+/// VM of a single panel in the toolbox
+/// </summary>
+public sealed class PanelViewModel : ObservableObject
+{
+    private int _count;
+    private bool _isActive;
+
+    /// <summary>
+    /// Instantiates itself
+    /// </summary>
+    /// <param name="name">Description of a panel or a tag to associate with the panel</param>
+    public PanelViewModel(string name) => Name = name;
+
+    /// <summary>
+    /// Description of a panel or a tag to associate with the panel
+    /// </summary>
+    public string Name { get; }
+
+    /// <summary>
+    /// How many hits have been found in the panel
+    /// </summary>
+    public int Count { get => _count; set => Set(ref _count, value); }
+
+    /// <summary>
+    /// Whether the panel is active
+    /// </summary>
+    public bool IsActive { get => _isActive; set => Set(ref _isActive, value); }
+}
