@@ -467,4 +467,10 @@ internal static class Strings
     public static string FromFolder => Get("FromFolder");
     public static string NoDisplaySettings => Get("NoDisplaySettings");
     public static string SettingsVaultSection => Get("SettingsVaultSection");
+    public static string TcpProbeConnected => Get("TcpProbeConnected");
+    public static string TcpProbeTimedOut => Get("TcpProbeTimedOut");
+    public static string ExternalToolBadPlaceholder => Get("ExternalToolBadPlaceholder");
+    public static string ExternalToolNameTaken => Get("ExternalToolNameTaken");
+    public static string ExtAppToolMissing => Get("ExtAppToolMissing");
+    public static string SshProfileNameMissing => Get("SshProfileNameMissing");
 }
