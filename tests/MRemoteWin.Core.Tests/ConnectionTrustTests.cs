@@ -80,4 +80,20 @@ public sealed class ConnectionTrustTests : IDisposable
         File.WriteAllText(path, "not json");
         Assert.False(Open().IsTrusted(item)); // an unreadable file only asks again
     }
+
+    [Fact]
+    public void ExternalAppApprovalCoversOneExactCommand()
+    {
+        var path = Path.Combine(_dir, "apps.json");
+        ExternalAppApprovals Open() => new(() => TrustFile.Load(path), approved => TrustFile.Save(path, approved));
+        var item = new ConnectionItem("e", ConnectionProtocol.ExtApp);
+        var launch = new ExternalToolLaunch("tool.exe", ["a b", "c"]);
+        Assert.False(Open().IsApproved(item, launch));
+        Open().Approve(item, launch);
+        var reloaded = Open();
+        Assert.True(reloaded.IsApproved(item, new ExternalToolLaunch("tool.exe", ["a b", "c"])));
+        Assert.False(reloaded.IsApproved(item, new ExternalToolLaunch("tool.exe", ["a", "b c"])));
+        Assert.False(reloaded.IsApproved(item, new ExternalToolLaunch("other.exe", ["a b", "c"])));
+        Assert.False(reloaded.IsApproved(new ConnectionItem("f", ConnectionProtocol.ExtApp), launch));
+    }
 }
