@@ -72,7 +72,7 @@ public sealed class UpdateChecker(
                 // Installing is an answer to this prompt, which is all the skip wanted.
                 RememberSkipped(null);
                 feed.ApplyOnExit(update);
-                log.Add(LogLevel.Information, LogSource.App, string.Format(Strings.LogUpdateScheduled, update.Version));
+                log.Add(LogLevel.Info, LogSource.App, string.Format(Strings.LogUpdateScheduled, update.Version));
                 closeForUpdate();
                 break;
         }
