@@ -467,4 +467,10 @@ internal static class Strings
     public static string FromFolder => Get("FromFolder");
     public static string NoDisplaySettings => Get("NoDisplaySettings");
     public static string SettingsVaultSection => Get("SettingsVaultSection");
+    public static string VncUnsupportedVersion => Get("VncUnsupportedVersion");
+    public static string VncServerRefused => Get("VncServerRefused");
+    public static string VncPasswordRefused => Get("VncPasswordRefused");
+    public static string VncPasswordMissing => Get("VncPasswordMissing");
+    public static string VncNoSecurity => Get("VncNoSecurity");
+    public static string VncProtocolError => Get("VncProtocolError");
 }
