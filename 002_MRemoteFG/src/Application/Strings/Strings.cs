@@ -473,4 +473,10 @@ internal static class Strings
     public static string ExternalToolNameTaken => Get("ExternalToolNameTaken");
     public static string ExtAppToolMissing => Get("ExtAppToolMissing");
     public static string SshProfileNameMissing => Get("SshProfileNameMissing");
+    public static string VncUnsupportedVersion => Get("VncUnsupportedVersion");
+    public static string VncServerRefused => Get("VncServerRefused");
+    public static string VncPasswordRefused => Get("VncPasswordRefused");
+    public static string VncPasswordMissing => Get("VncPasswordMissing");
+    public static string VncNoSecurity => Get("VncNoSecurity");
+    public static string VncProtocolError => Get("VncProtocolError");
 }
