@@ -15,9 +15,9 @@ public sealed record StyleOption(
 /// <summary>One icon-menu group and its options.</summary>
 public sealed record IconMenuEntry(
     string Title,
-    IReadOnlyList<StyleOption> Options,
-    ICommand Command,
-    bool IsChecked);
+    IReadOnlyList<StyleOption>? Options,
+    ICommand? Command = null,
+    bool IsChecked = false);
 
 /// <summary>
 /// How folders look: the tints and the icons.

@@ -21,7 +21,7 @@ internal sealed class Dialogs(Func<Window?> owner, Func<ConnectionStore> store) 
     }
 
     public bool Confirm(string title, string message, string confirmText)
-        => PromptDialog.Show(owner(), title, message, [confirmText, Strings.Cancel]).Slot == 0;
+        => PromptDialog.Show(owner(), title, message, [confirmText, Strings.Cancel]).Button == 0;
 
     public void ShowMessage(string title, string message)
         => PromptDialog.Show(owner(), title, message, [Strings.Ok]);
@@ -71,7 +71,7 @@ internal sealed class Dialogs(Func<Window?> owner, Func<ConnectionStore> store) 
     // Reload, keep mine (overwrite), or decide later.
     public ConflictChoice AskConflict(string displayName)
         => PromptDialog.Show(owner(), string.Format(Strings.ConflictTitle, displayName), Strings.ConflictBody,
-                [Strings.ConflictReload, Strings.ConflictKeepMine, Strings.Later]).Slot switch
+                [Strings.ConflictReload, Strings.ConflictKeepMine, Strings.Later]).Button switch
         {
             0 => ConflictChoice.Reload,
             1 => ConflictChoice.Overwrite,
@@ -84,6 +84,6 @@ internal sealed class Dialogs(Func<Window?> owner, Func<ConnectionStore> store) 
     {
         var (title, message) = TrustPromptText.Build(item, risks);
         return PromptDialog.Show(owner(), title, message,
-            [Strings.Connect, Strings.Cancel], icon: PromptIcon.Warning).Slot == 0;
+            [Strings.Connect, Strings.Cancel], icon: PromptIcon.Warning).Button == 0;
     }
 }

@@ -28,7 +28,7 @@ public sealed class RdpClientHost : AxHost
             return key is not null;
         });
 
-    public object Ocx => GetOcx() ?? throw new InvalidOperationException("RDP control not created");
+    public dynamic Ocx => GetOcx() ?? throw new InvalidOperationException("RDP control not created");
 
     // The raw ActiveX control, or null before it is created.
     public object? RawOcx => GetOcx();

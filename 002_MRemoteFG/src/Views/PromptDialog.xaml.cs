@@ -28,7 +28,7 @@ namespace MRemoteWin.Views
         /// button's index (<c>-1</c> for the window's ✕) and the answer
         /// control's text.
         /// </summary>
-        public static (int choice, string input) Show(
+        public static (int Button, string Input) Show(
             Window? owner,
             string heading,
             string body,

@@ -120,7 +120,7 @@ namespace MRemoteWin.Views
 
         private void OnSaveSshProfile(object sender, RoutedEventArgs e) => Vm?.SaveSshProfile();
 
-        private void OnUpdateSshProfile(object sender, RoutedEventArgs e) => Vm?.SaveSshProfile(update: true);
+        private void OnUpdateSshProfile(object sender, RoutedEventArgs e) => Vm?.SaveSshProfile(replace: true);
 
         private void OnDeleteSshProfile(object sender, RoutedEventArgs e) => Vm?.DeleteSshProfile();
 

@@ -328,7 +328,7 @@ public sealed class MainViewModel : ObservableObject
                 new(Strings.FolderColorDefault, null,
                     ItemLook.DefaultIconCommand(Store, Tree.Selected.Id), cleared)
             ];
-            entries.AddRange(ItemLook.IconGroups(Store, Tree.Selected.Id).Select(g => new IconMenuEntry(g.Heading, g.Options)));
+            entries.AddRange(ItemLook.IconGroups(Store, Tree.Selected.Id).Select(g => new IconMenuEntry(g.Title, g.Options)));
             return entries;
         }
     }

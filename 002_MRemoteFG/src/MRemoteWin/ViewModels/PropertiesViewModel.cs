@@ -108,7 +108,7 @@ public sealed partial class PropertiesViewModel : ObservableObject {
     public bool IsExtApp => IsConnection && _copy!.Proto == ConnectionProtocol.ExtApp;
     public string Header => _copy is null ? "" : IsFolder ? Strings.PropertiesFolder : string.Format(Strings.PropertiesConnection, ConnectionProtocols.Wire(_copy.Proto));
     public IReadOnlyList<StyleOption> ColorOptions => _copy is null ? [] : ItemLook.ColorOptions(_store, _copy.Id);
-    public IReadOnlyList<IconGroupView> IconGroups => _copy is null ? [] : ItemLook.IconGroups(_store, _copy.Id).Select(g => new IconGroupView(g.Caption, g.Options)).ToList();
+    public IReadOnlyList<IconGroupView> IconGroups => _copy is null ? [] : ItemLook.IconGroups(_store, _copy.Id).Select(g => new IconGroupView(g.Title, g.Options)).ToList();
     public ICommand? DefaultIconCommand => _copy is null ? null : ItemLook.DefaultIconCommand(_store, _copy.Id);
     // GeneralPage binds these three directly: they must stay on the viewmodel
     // (bind-to-model), or the saved setting doesn't reach the page live.
@@ -217,7 +217,7 @@ public sealed partial class PropertiesViewModel : ObservableObject {
         OnPropertyChanged(nameof(SshProfileStatus));
     }
     public void RefreshSshProfiles() => WithSshProfiles(_ => SshProfileStatus = "");
-    public void SaveSshProfile(bool replace) => WithSshProfiles(library => {
+    public void SaveSshProfile(bool replace = false) => WithSshProfiles(library => {
         if (_copy is null || (replace && SelectedSshProfile is null)) return;
         var id = library.Save(ProfileName, _copy.Ssh, replace ? SelectedSshProfile : null);
         _selectedSshProfile = id; SshProfileStatus = Strings.SshProfileSaved;
