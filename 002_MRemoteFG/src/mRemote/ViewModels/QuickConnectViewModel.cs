@@ -11,9 +11,19 @@ public sealed class QuickConnectViewModel : ObservableObject
     private SessionManager _sessions;
 
     /// <summary>Where the protocol and the history are persisted - null when nothing is on disk.</summary>
-    private string _settingsPath;
+    private string? _settingsPath;
 
     private List<string> _history;
+
+    /// <summary>Opens through <paramref name="sessions"/>; the protocol and history last saved come back.</summary>
+    public QuickConnectViewModel(SessionManager sessions, string? settingsPath)
+    {
+        _sessions = sessions;
+        _settingsPath = settingsPath;
+        var saved = settingsPath is null ? new AppSettings() : AppSettings.Load(settingsPath);
+        _history = [.. saved.QuickConnectHistory ?? []];
+        _proto = ConnectionProtocols.FromWire(saved.QuickConnectProtocol) ?? Protocols[0];
+    }
 
     /// <summary>Every protocol offered ahead of the connection.</summary>
     public static IReadOnlyList<ConnectionProtocol> Protocols => QuickConnect.Protocols;
