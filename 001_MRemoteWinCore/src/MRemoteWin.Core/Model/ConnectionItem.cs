@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using MRemoteWin;
 
 namespace MRemoteWin.Core;
 
@@ -90,6 +91,17 @@ public sealed record SshOptions
     public string JumpHost { get; set; } = "";
     public string JumpUser { get; set; } = "";
     public int JumpPort { get; set; } = 22;
+
+    /// <summary>Why ssh could not be started with these options, or null when it can.</summary>
+    public static string? ValidationError(SshOptions options)
+    {
+        if (options.IdentityFile.Any(char.IsControl)) return Strings.SshKeyUnreadable;
+        if (options.JumpHost.Length > 0 && !ConnectionValidation.IsHost(options.JumpHost)) return Strings.SshBadHost;
+        // The jump user is written before the host as user@host.
+        if (options.JumpUser.Length > 0 && (!ConnectionValidation.IsHost(options.JumpUser) || options.JumpUser.Contains(':')))
+            return Strings.SshBadHost;
+        return null;
+    }
 }
 
 /// <summary>How an RDP session sizes its desktop.</summary>

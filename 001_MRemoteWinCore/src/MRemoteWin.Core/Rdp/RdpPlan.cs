@@ -1,3 +1,4 @@
+using System;
 using System.Globalization;
 using MRemoteWin.Core;
 
@@ -88,9 +89,9 @@ public sealed record RdpPlan(
             Width: w,
             Height: h,
             ColorDepth: rdp.ColorDepth,
-            SmartSizing: rdp.Resolution == RdpResolution.FitToWindow || scaled,
-            FullScreen: rdp.Resolution == RdpResolution.FullScreen,
-            Resizable: rdp.Resolution == RdpResolution.Dynamic,
+            SmartSizing: rdp.Resolution == RdpResolution.SmartSize || scaled,
+            FullScreen: rdp.Resolution == RdpResolution.Fullscreen,
+            Resizable: rdp.Resolution == RdpResolution.Fit,
             RedirectClipboard: rdp.RedirectClipboard,
             RedirectDrives: rdp.RedirectDrives,
             AudioMode: rdp.RedirectSound ? 0 : rdp.SoundAtRemote ? 1 : 2,
