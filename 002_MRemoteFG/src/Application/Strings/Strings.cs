@@ -473,4 +473,9 @@ internal static class Strings
     public static string ExternalToolNameTaken => Get("ExternalToolNameTaken");
     public static string ExtAppToolMissing => Get("ExtAppToolMissing");
     public static string SshProfileNameMissing => Get("SshProfileNameMissing");
+    public static string FileOpenFailed => Get("FileOpenFailed");
+    public static string FileSaveFailed => Get("FileSaveFailed");
+    public static string FileReadOnly => Get("FileReadOnly");
+    public static string FileReloaded => Get("FileReloaded");
+    public static string FileNotConnections => Get("FileNotConnections");
 }
