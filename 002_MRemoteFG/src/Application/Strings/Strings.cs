@@ -478,4 +478,12 @@ internal static class Strings
     public static string FileReadOnly => Get("FileReadOnly");
     public static string FileReloaded => Get("FileReloaded");
     public static string FileNotConnections => Get("FileNotConnections");
+    public static string ConfConsMissingPassword => Get("ConfConsMissingPassword");
+    public static string ConfConsWrongPassword => Get("ConfConsWrongPassword");
+    public static string ConfConsUnreadable => Get("ConfConsUnreadable");
+    public static string ConfConsNotConnections => Get("ConfConsNotConnections");
+    public static string ConfConsUnsupportedEncryption => Get("ConfConsUnsupportedEncryption");
+    public static string ConfConsDecryptFailed => Get("ConfConsDecryptFailed");
+    public static string ConfConsSkippedType => Get("ConfConsSkippedType");
+    public static string ConfConsSkippedProtocol => Get("ConfConsSkippedProtocol");
 }
