@@ -42,6 +42,7 @@ public sealed partial class ConnectionStore : IDisposable
         _watchTimer = new Timer(_ => _dispatch(CheckForExternalChange));
         Vault = new PasswordVault(paths.VaultPath);
         FilePath = paths.ConnectionsPath;
+        System.IO.Directory.CreateDirectory(paths.DataDirectory);
         if (System.IO.File.Exists(FilePath)) Open(FilePath);
         else StartWatching();
     }
