@@ -248,4 +248,43 @@ public sealed class ConnectionStoreTests : IDisposable
         Assert.False(LegacyImport.Run(legacy, paths.DataDirectory));
         Assert.Equal("{}", File.ReadAllText(paths.SettingsPath));
     }
+
+    [Fact]
+    public void FileHistoryLaunchOrderAndRecentList()
+    {
+        var settings = Path.Combine(_dir, "settings.json");
+        var (one, two) = (Path.Combine(_dir, "one.json"), Path.Combine(_dir, "two.json"));
+        var store = Store();
+        var defaultFile = store.FilePath;
+        store.CreateFile(one);
+        store.CreateFile(two);
+        var history = new FileHistory(settings);
+        history.Launch(Store(), null);                           // nothing used yet: the store's own file
+        Assert.Empty(history.Recent);
+        history.Opened(one);
+        history.Opened(two);
+        history.Opened(one);
+        Assert.Equal([one, two], history.Recent);
+
+        var next = Store();
+        var again = new FileHistory(settings);
+        again.Launch(next, null);                                // the last file used
+        Assert.Equal(one, next.FilePath);
+        again.Launch(next, two);                                 // the command line wins
+        Assert.Equal(two, next.FilePath);
+        Assert.Equal([two, one], again.Recent);
+
+        File.Delete(two);
+        var changed = 0;
+        var third = new FileHistory(settings);
+        third.Changed += () => changed++;
+        var fresh = Store();
+        third.Launch(fresh, null);                               // the last file is gone: the store's own
+        Assert.Equal(defaultFile, fresh.FilePath);
+        third.Remove(two);
+        Assert.Equal([one], third.Recent);
+        third.Clear();
+        Assert.Empty(new FileHistory(settings).Recent);
+        Assert.Equal(2, changed);
+    }
 }
