@@ -108,7 +108,7 @@ public sealed class ConnectionStoreTests : IDisposable
         store.Create(item, folder);
         Assert.True(store.HasUnsavedChanges);
         Pump(() => !store.HasUnsavedChanges);                      // the save shortly after
-        var saved = File.ReadAllText(store.FilePath);
+        Assert.Contains("\"Proto\": \"SSH\"", File.ReadAllText(store.FilePath));
 
         var reopened = Store();
         Assert.Equal(store.FilePath, reopened.FilePath);

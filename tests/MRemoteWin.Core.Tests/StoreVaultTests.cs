@@ -18,7 +18,7 @@ public sealed class StoreVaultTests : IDisposable
     private ConnectionStore Store()
     {
         var store = new ConnectionStore(AppPaths.Create(_dir, Path.Combine(_dir, "store")), _keys,
-            ConnectionTrust.InMemory(), a => a(), false, 100);
+            ConnectionTrust.InMemory(), _ => { }, false, 100);   // saves only when flushed
         _stores.Add(store);
         return store;
     }

@@ -21,6 +21,7 @@ public sealed partial class ConnectionStore : IDisposable
     private List<ConnectionItem> _items = [];
     private Dictionary<Guid, ConnectionItem>? _index;
     private Dictionary<Guid, int>? _counts;
+    private bool _disposed;
 
     /// <param name="paths">The data folder's files.</param>
     /// <param name="keys">Where the remember switch keeps the vault key.</param>
@@ -38,8 +39,9 @@ public sealed partial class ConnectionStore : IDisposable
         _dispatch = dispatch;
         _watch = watch;
         _settleMs = settleMs;
-        _saveTimer = new Timer(_ => _dispatch(FlushPendingSave));
-        _watchTimer = new Timer(_ => _dispatch(CheckForExternalChange));
+        // Once disposed, nothing queued for the UI thread may save or reload any more.
+        _saveTimer = new Timer(_ => _dispatch(() => { if (!_disposed) FlushPendingSave(); }));
+        _watchTimer = new Timer(_ => _dispatch(() => { if (!_disposed) CheckForExternalChange(); }));
         Vault = new PasswordVault(paths.VaultPath);
         FilePath = paths.ConnectionsPath;
         System.IO.Directory.CreateDirectory(paths.DataDirectory);
@@ -96,6 +98,7 @@ public sealed partial class ConnectionStore : IDisposable
 
     public void Dispose()
     {
+        _disposed = true;
         StopWatching();
         _saveTimer.Dispose();
         _watchTimer.Dispose();
