@@ -467,4 +467,7 @@ internal static class Strings
     public static string FromFolder => Get("FromFolder");
     public static string NoDisplaySettings => Get("NoDisplaySettings");
     public static string SettingsVaultSection => Get("SettingsVaultSection");
+    public static string SftpFileExists => Get("SftpFileExists");
+    public static string SftpBadName => Get("SftpBadName");
+    public static string SftpConnectionLost => Get("SftpConnectionLost");
 }
