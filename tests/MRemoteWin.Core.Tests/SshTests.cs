@@ -11,17 +11,17 @@ public class SshTests
     [Fact]
     public void LaunchArgumentsCarryTheConnectionsOptions()
     {
-        var log = new[] { "-E", "/tmp/l.log", "-o", "LogLevel=VERBOSE" };
-        Assert.Equal([.. log, "-p", "2222", "-l", "bob", "srv.example"], SshLaunch.Create(Item(), "bob", "/tmp/l.log", false)!.Arguments);
-        Assert.Equal("LogLevel=DEBUG", SshLaunch.Create(Item(), "bob", "/tmp/l.log", true)!.Arguments[3]);
+        var log = new[] { "-E", "ssh.log", "-o", "LogLevel=VERBOSE" };
+        Assert.Equal([.. log, "-p", "2222", "-l", "bob", "srv.example"], SshLaunch.Create(Item(), "bob", "ssh.log", false)!.Arguments);
+        Assert.Equal("LogLevel=DEBUG", SshLaunch.Create(Item(), "bob", "ssh.log", true)!.Arguments[3]);
 
         var key = new SshOptions { IdentityFile = @"C:\keys\my key", IdentitiesOnly = true, UseAgent = false };
         Assert.Equal([.. log, "-p", "2222", "-l", "bob", "-i", @"C:\keys\my key", "-o", "IdentitiesOnly=yes", "-o", "IdentityAgent=none", "srv.example"],
-            SshLaunch.Create(Item(ssh: key), "bob", "/tmp/l.log", false)!.Arguments);
+            SshLaunch.Create(Item(ssh: key), "bob", "ssh.log", false)!.Arguments);
 
         var jump = new SshOptions { JumpHost = "bastion", JumpUser = "ops", JumpPort = 2200 };
         Assert.Equal([.. log, "-p", "2222", "-l", "bob", "-J", "ops@bastion:2200", "srv.example"],
-            SshLaunch.Create(Item(ssh: jump), "bob", "/tmp/l.log", false)!.Arguments);
+            SshLaunch.Create(Item(ssh: jump), "bob", "ssh.log", false)!.Arguments);
 
         var extra = new SshOptions { ExtraArguments = "-o ServerAliveInterval=30  -o 'ProxyCommand=nc -X 5 %h %p' -o \"User Known=C:\\a b\"" };
         Assert.Equal(["-p", "2222", "-l", "bob", "-o", "ServerAliveInterval=30", "-o", "ProxyCommand=nc -X 5 %h %p", "-o", @"User Known=C:\a b", "-s", "srv.example", "sftp"],
@@ -50,6 +50,7 @@ public class SshTests
     [Fact]
     public async Task OpenSshAsksThroughTheBuiltHelper()
     {
+        if (OperatingSystem.IsWindows()) return; // the helper is started through a shell script
         var dir = Directory.CreateTempSubdirectory("mrm-ssh-").FullName;
         try
         {
