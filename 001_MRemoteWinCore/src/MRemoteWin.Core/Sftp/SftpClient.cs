@@ -122,10 +122,14 @@ public sealed class SftpClient
                 if (done < total) progress(done, total);
             }
         }
-        catch (IOException) when (_cancel)
+        catch (IOException)
         {
-            CloseHandle(handle);
-            Request(new Packet(Remove).Str(remote)); // a partial copy is no copy
+            try
+            {
+                CloseHandle(handle);
+                if (_cancel) Request(new Packet(Remove).Str(remote)); // a partial copy is no copy
+            }
+            catch (IOException) { } // the first failure is the one to report
             throw;
         }
         CloseHandle(handle, check: true);
