@@ -473,4 +473,23 @@ internal static class Strings
     public static string ExternalToolNameTaken => Get("ExternalToolNameTaken");
     public static string ExtAppToolMissing => Get("ExtAppToolMissing");
     public static string SshProfileNameMissing => Get("SshProfileNameMissing");
+    public static string VncUnsupportedVersion => Get("VncUnsupportedVersion");
+    public static string VncServerRefused => Get("VncServerRefused");
+    public static string VncPasswordRefused => Get("VncPasswordRefused");
+    public static string VncPasswordMissing => Get("VncPasswordMissing");
+    public static string VncNoSecurity => Get("VncNoSecurity");
+    public static string VncProtocolError => Get("VncProtocolError");
+    public static string FileOpenFailed => Get("FileOpenFailed");
+    public static string FileSaveFailed => Get("FileSaveFailed");
+    public static string FileReadOnly => Get("FileReadOnly");
+    public static string FileReloaded => Get("FileReloaded");
+    public static string FileNotConnections => Get("FileNotConnections");
+    public static string ConfConsMissingPassword => Get("ConfConsMissingPassword");
+    public static string ConfConsWrongPassword => Get("ConfConsWrongPassword");
+    public static string ConfConsUnreadable => Get("ConfConsUnreadable");
+    public static string ConfConsNotConnections => Get("ConfConsNotConnections");
+    public static string ConfConsUnsupportedEncryption => Get("ConfConsUnsupportedEncryption");
+    public static string ConfConsDecryptFailed => Get("ConfConsDecryptFailed");
+    public static string ConfConsSkippedType => Get("ConfConsSkippedType");
+    public static string ConfConsSkippedProtocol => Get("ConfConsSkippedProtocol");
 }
