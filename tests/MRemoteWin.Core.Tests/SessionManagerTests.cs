@@ -201,14 +201,13 @@ public sealed class SessionManagerTests : IDisposable
         var c = sessions.Open(Add("c"), false)!;
         sessions.Close(c.Id);                                      // a live tab closed
 
-        string Connecting(string host) => string.Format(Strings.LogConnecting, $"RDP {host}:3389");
         var lines = log.All.Select(e => (e.ConnectionName, e.Level, e.Message)).ToArray();
         Assert.Equal(
         [
-            ("a", LogLevel.Info, Connecting("a.lan")), ("b", LogLevel.Info, Connecting("b.lan")),
+            ("a", LogLevel.Info, Strings.LogConnecting), ("b", LogLevel.Info, Strings.LogConnecting),
             ("a", LogLevel.Info, Strings.LogConnected), ("a", LogLevel.Info, Strings.LogClosed),
             ("b", LogLevel.Warning, "dropped"), ("b", LogLevel.Warning, "taken over"), ("b", LogLevel.Error, "refused"),
-            ("c", LogLevel.Info, Connecting("c.lan")), ("c", LogLevel.Info, Strings.LogClosed),
+            ("c", LogLevel.Info, Strings.LogConnecting), ("c", LogLevel.Info, Strings.LogClosed),
         ], lines);
         Assert.All(log.All, e => Assert.Equal(LogSource.Connection, e.Source));
         Assert.Equal(a.Connection.Id, log.All[0].ConnectionId);

@@ -30,11 +30,9 @@ public static class SessionLog
     private static void Write(LogStore log, Session session)
     {
         var state = session.State;
-        var c = session.Connection;
         var (level, message) = state switch
         {
-            { Phase: SessionPhase.Connecting } =>
-                (LogLevel.Info, string.Format(Strings.LogConnecting, $"{ConnectionProtocols.Wire(c.Proto)} {c.Host}:{c.Port}")),
+            { Phase: SessionPhase.Connecting } => (LogLevel.Info, Strings.LogConnecting),
             { Phase: SessionPhase.Connected } => (LogLevel.Info, Strings.LogConnected),
             { Reason: null } => (LogLevel.Info, Strings.LogClosed),
             { Failed: true } => (LogLevel.Error, state.Reason!),

@@ -57,7 +57,7 @@ public sealed class SessionManager
         if (credentials is null && !_ensureVault()) return null;
         if (!Admitted(item)) return null;
 
-        var panel = item.Panel.Trim() is { Length: > 0 } own ? own : ActivePanel ?? NextPanelName();
+        var panel = PanelName.Normalize(item.Panel) is { Length: > 0 } own ? own : ActivePanel ?? NextPanelName();
         var session = new Session(item.Clone(), credentials ?? _store.Credentials(item.Id), panel);
         var panelAdded = AddPanel(panel);
         Sessions.Insert(LastIndexIn(panel) + 1, session);
@@ -103,7 +103,7 @@ public sealed class SessionManager
     public void Reconnect(Guid id)
     {
         if (Find(id) is not { } session) return;
-        if (_store.Item(session.Connection.Id) is { IsFolder: false } item)
+        if (_store.Item(session.Connection.Id) is { } item)
         {
             if (!_ensureVault() || !Admitted(item)) return;
             session.Restart(item.Clone(), _store.Credentials(item.Id));
@@ -177,7 +177,7 @@ public sealed class SessionManager
     /// <summary>Renames a panel and moves its tabs along. A blank or taken name is ignored.</summary>
     public void RenamePanel(string name, string newName)
     {
-        newName = newName.Trim();
+        newName = PanelName.Normalize(newName);
         var index = _panels.IndexOf(name);
         if (index < 0 || newName.Length == 0 || _panels.Contains(newName)) return;
         _panels[index] = newName;
