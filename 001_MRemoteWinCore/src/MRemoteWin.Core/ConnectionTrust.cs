@@ -150,7 +150,8 @@ public sealed class ConnectionTrust(Func<Dictionary<string, string>> load, Actio
         }
 
         if (IsNetworkPath(ssh.IdentityFile)) Add("IdentityFile");
-        var args = SplitArguments(ssh.ExtraArguments);
+        // Read exactly as the launch passes them to ssh; an open quote is not launched at all.
+        var args = SshLaunch.Split(ssh.ExtraArguments) ?? [];
         for (var i = 0; i < args.Count; i++)
         {
             var arg = args[i];
@@ -173,40 +174,6 @@ public sealed class ConnectionTrust(Func<Dictionary<string, string>> load, Actio
 
     private static bool IsNetworkPath(string path) =>
         path.StartsWith(@"\\", StringComparison.Ordinal) || path.StartsWith("//", StringComparison.Ordinal);
-
-    /// <summary>Splits arguments as a shell would: blanks separate, quotes group, a backslash escapes
-    /// only a quote (so Windows paths keep theirs).</summary>
-    private static List<string> SplitArguments(string text)
-    {
-        var args = new List<string>();
-        var current = new StringBuilder();
-        var inArg = false;
-        char quote = '\0';
-        for (var i = 0; i < text.Length; i++)
-        {
-            var c = text[i];
-            if (quote == '\'') { if (c == '\'') quote = '\0'; else current.Append(c); }
-            else if (quote == '"')
-            {
-                if (c == '"') quote = '\0';
-                else if (c == '\\' && i + 1 < text.Length && text[i + 1] == '"') current.Append(text[++i]);
-                else current.Append(c);
-            }
-            else if (char.IsWhiteSpace(c))
-            {
-                if (inArg) { args.Add(current.ToString()); current.Clear(); inArg = false; }
-            }
-            else
-            {
-                inArg = true;
-                if (c is '\'' or '"') quote = c;
-                else if (c == '\\' && i + 1 < text.Length && text[i + 1] is '"' or '\'') current.Append(text[++i]);
-                else current.Append(c);
-            }
-        }
-        if (inArg) args.Add(current.ToString());
-        return args;
-    }
 }
 
 /// <summary>The approvals file: a JSON object of approval hashes by id.</summary>
