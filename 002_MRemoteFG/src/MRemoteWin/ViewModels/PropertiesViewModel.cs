@@ -198,6 +198,7 @@ public sealed partial class PropertiesViewModel : ObservableObject {
     public string JumpPortText { get => _copy?.Ssh.JumpPort.ToString() ?? "22"; set { if (int.TryParse(value, out var p) && p is > 0 and < 65536) Apply(i => i.Ssh.JumpPort = p); } }
     public string SshValidationError => _copy is null ? "" : SshOptions.ValidationError(_copy.Ssh) ?? "";
     public Guid? SelectedSshProfile { get => _selectedSshProfile; set { _selectedSshProfile = value; ProfileName = SshProfiles.FirstOrDefault(p => p.Id == value)?.Name ?? ""; OnPropertyChanged(nameof(SelectedSshProfile)); OnPropertyChanged(nameof(HasSshProfile)); OnPropertyChanged(nameof(ProfileName)); } }
+    public bool HasSshProfile => SelectedSshProfile is not null;
     private void WithSshProfiles(Action<SshProfileLibrary> action) {
         try {
             var library = new SshProfileLibrary(Path.Combine(_store.Paths.DataDirectory, "ssh-profiles.json"), _store.Backups);
