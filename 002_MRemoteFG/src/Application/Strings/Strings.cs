@@ -495,4 +495,5 @@ internal static class Strings
     public static string SftpFileExists => Get("SftpFileExists");
     public static string SftpBadName => Get("SftpBadName");
     public static string SftpConnectionLost => Get("SftpConnectionLost");
+    public static string MoveToPanel => Get("MoveToPanel");
 }

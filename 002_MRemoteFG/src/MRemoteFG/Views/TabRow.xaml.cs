@@ -175,6 +175,13 @@ public partial class TabRow : UserControl
         }
     }
 
+    /// <summary>A panel picked in the menu's Move to panel list takes the active tab.</summary>
+    private void OnMoveToPanel(object sender, RoutedEventArgs e)
+    {
+        if (Vm?.ActiveTab is { } tab && (e.OriginalSource as FrameworkElement)?.DataContext is PanelViewModel panel)
+            Vm.MoveTab(tab.Id, panel);
+    }
+
     private void OnWheel(object sender, MouseWheelEventArgs e)
     {
         // Hand the wheel to the strip so a long tab row scrolls sideways.
