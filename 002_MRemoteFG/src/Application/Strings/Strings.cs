@@ -492,4 +492,7 @@ internal static class Strings
     public static string ConfConsDecryptFailed => Get("ConfConsDecryptFailed");
     public static string ConfConsSkippedType => Get("ConfConsSkippedType");
     public static string ConfConsSkippedProtocol => Get("ConfConsSkippedProtocol");
+    public static string SftpFileExists => Get("SftpFileExists");
+    public static string SftpBadName => Get("SftpBadName");
+    public static string SftpConnectionLost => Get("SftpConnectionLost");
 }
