@@ -492,4 +492,6 @@ internal static class Strings
     public static string ConfConsDecryptFailed => Get("ConfConsDecryptFailed");
     public static string ConfConsSkippedType => Get("ConfConsSkippedType");
     public static string ConfConsSkippedProtocol => Get("ConfConsSkippedProtocol");
+    public static string MenuExpandFolder => Get("MenuExpandFolder");
+    public static string MenuCollapseFolder => Get("MenuCollapseFolder");
 }
