@@ -496,4 +496,6 @@ internal static class Strings
     public static string SftpBadName => Get("SftpBadName");
     public static string SftpConnectionLost => Get("SftpConnectionLost");
     public static string MoveToPanel => Get("MoveToPanel");
+    public static string MenuExpandFolder => Get("MenuExpandFolder");
+    public static string MenuCollapseFolder => Get("MenuCollapseFolder");
 }
