@@ -48,7 +48,7 @@ internal sealed class TerminalView : Border, IDisposable
             return;
         }
         if (_disposed) return;
-        var core = _web.CoreWebView2;
+        var core = _web.CoreWebView2!;
         core.Settings.AreDevToolsEnabled = false;
         core.Settings.AreDefaultContextMenusEnabled = false;
         core.SetVirtualHostNameToFolderMapping(Host, Path.Combine(AppContext.BaseDirectory, "Terminal"),
