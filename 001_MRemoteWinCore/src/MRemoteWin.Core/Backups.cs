@@ -33,14 +33,14 @@ public sealed class Backups(string directory, int keepPerFile = 5)
         return new BackupEntry(copy, path, File.GetLastWriteTime(copy));
     }
 
-    /// <summary>The kept copies of a file, newest first.</summary>
+    /// <summary>The kept copies of a file, newest first (a same-moment copy's "-n" suffix sorts after its stamp).</summary>
     public IReadOnlyList<BackupEntry> List(string path)
     {
         if (!System.IO.Directory.Exists(Directory)) return [];
         var name = Path.GetFileName(path);
         return System.IO.Directory.GetFiles(Directory, name + ".*.bak")
             .Select(f => new BackupEntry(f, path, File.GetLastWriteTime(f)))
-            .OrderByDescending(e => e.Path, StringComparer.Ordinal)
+            .OrderByDescending(e => Path.GetFileNameWithoutExtension(e.Path), StringComparer.Ordinal)
             .ToList();
     }
 
