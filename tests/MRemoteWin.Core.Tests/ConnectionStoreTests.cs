@@ -96,6 +96,8 @@ public sealed class ConnectionStoreTests : IDisposable
         Assert.True(store.CanRedo);
         store.SetColor(b, ItemColor.Red);
         Assert.False(store.CanRedo);
+        store.UpdateProperties(edit, true);                     // a copy taken before keeps the colour
+        Assert.Equal(ItemColor.Red, store.Item(b)!.Color);
     }
 
     [Fact]

@@ -157,8 +157,8 @@ public sealed partial class ConnectionStore
         Edited();
     }
 
-    /// <summary>Copies an edited copy's properties onto the stored item (its children and
-    /// expansion stay). With <paramref name="coalesce"/>, a run of edits to one item is one undo step.</summary>
+    /// <summary>Copies an edited copy's properties onto the stored item (its children, expansion,
+    /// colour and icon stay: those change only through SetColor and SetIcon). With <paramref name="coalesce"/>, a run of edits to one item is one undo step.</summary>
     public void UpdateProperties(ConnectionItem changed, bool coalesce)
     {
         if (Item(changed.Id) is not { } item) return;
@@ -167,8 +167,6 @@ public sealed partial class ConnectionStore
         item.Host = changed.Host;
         item.Port = changed.Port;
         item.Proto = changed.Proto;
-        item.Icon = changed.Icon;
-        item.Color = changed.Color;
         item.DescriptionText = changed.DescriptionText;
         item.ExtApp = changed.ExtApp;
         item.Panel = changed.Panel;
