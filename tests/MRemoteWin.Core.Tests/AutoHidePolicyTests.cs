@@ -47,4 +47,25 @@ public class AutoHidePolicyTests
         policy.Tick(Ms(20000), cursorInside: false, held: false);
         Assert.True(policy.IsOpen);
     }
+
+    [Fact]
+    public void Window_placement_is_kept_and_pulled_back_onto_the_screen()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("mrm-window-").FullName, "window.json");
+        try
+        {
+            var placed = new Platform.WindowPlacement(100, 100, 800, 600, true, 100, 250, true);
+            placed.Save(path);
+            Assert.Equal(placed, Platform.WindowPlacement.Load(path));
+            // On screen it stays, the tree splitter kept between 200 and half the width.
+            Assert.Equal(placed with { TreeWidth = 200 }, placed.ClampTo(0, 0, 1920, 1080));
+            // Off every screen, or too large: shrunk and centred.
+            Assert.Equal(placed with { Left = 560, Top = 240, TreeWidth = 200 }, (placed with { Left = 5000 }).ClampTo(0, 0, 1920, 1080));
+            Assert.Equal((0d, 0d, 1920d, 1080d), (placed with { Width = 3000, Height = 2000, Top = -500 }).ClampTo(0, 0, 1920, 1080)
+                is var big ? (big.Left, big.Top, big.Width, big.Height) : default);
+            File.WriteAllText(path, "[");
+            Assert.Null(Platform.WindowPlacement.Load(path));
+        }
+        finally { Directory.Delete(Path.GetDirectoryName(path)!, true); }
+    }
 }
