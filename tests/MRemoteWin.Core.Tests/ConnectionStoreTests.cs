@@ -204,10 +204,14 @@ public sealed class ConnectionStoreTests : IDisposable
         var path = Path.Combine(_dir, "ro.json");
         var store = Store();
         store.CreateFile(path);
+        var folder = store.Create(ConnectionItem.Folder("F"), null);
+        store.SaveNow();
         File.SetAttributes(path, FileAttributes.ReadOnly);
         Assert.True(store.Open(path));
         Assert.True(store.IsReadOnly);
-        store.SetExpandedMany([], true);
+        store.SetExpandedMany([folder], true);                  // opening a folder is no unsaved edit
+        Assert.True(store.Item(folder)!.IsExpanded);
+        Assert.False(store.HasUnsavedChanges);
         store.Create(new ConnectionItem("x", ConnectionProtocol.RDP), null);
         string? error = null;
         store.ErrorRaised += e => error = e;
