@@ -96,6 +96,8 @@ public sealed class ConnectionStoreTests : IDisposable
         Assert.True(store.CanRedo);
         store.SetColor(b, ItemColor.Red);
         Assert.False(store.CanRedo);
+        store.UpdateProperties(edit, true);                     // a copy taken before keeps the colour
+        Assert.Equal(ItemColor.Red, store.Item(b)!.Color);
     }
 
     [Fact]
@@ -202,10 +204,14 @@ public sealed class ConnectionStoreTests : IDisposable
         var path = Path.Combine(_dir, "ro.json");
         var store = Store();
         store.CreateFile(path);
+        var folder = store.Create(ConnectionItem.Folder("F"), null);
+        store.SaveNow();
         File.SetAttributes(path, FileAttributes.ReadOnly);
         Assert.True(store.Open(path));
         Assert.True(store.IsReadOnly);
-        store.SetExpandedMany([], true);
+        store.SetExpandedMany([folder], true);                  // opening a folder is no unsaved edit
+        Assert.True(store.Item(folder)!.IsExpanded);
+        Assert.False(store.HasUnsavedChanges);
         store.Create(new ConnectionItem("x", ConnectionProtocol.RDP), null);
         string? error = null;
         store.ErrorRaised += e => error = e;
@@ -247,6 +253,18 @@ public sealed class ConnectionStoreTests : IDisposable
         File.WriteAllText(Path.Combine(legacy, "settings.json"), "{\"changed\":1}");
         Assert.False(LegacyImport.Run(legacy, paths.DataDirectory));
         Assert.Equal("{}", File.ReadAllText(paths.SettingsPath));
+
+        // The settings the start reads (language, theme, log level): missing keys and a bad file are the defaults.
+        Assert.Equal(new Platform.AppSettings(), Platform.AppSettings.Load(paths.SettingsPath));
+        new Platform.AppSettings(ThemeChoice.Dark, Language: LanguageChoice.Turkish, StretchedScaling: true).Save(paths.SettingsPath);
+        Assert.Equal((ThemeChoice.Dark, LanguageChoice.Turkish, true),
+            Platform.AppSettings.Load(paths.SettingsPath) is var s ? (s.Theme, s.Language, s.StretchedScaling) : default);
+        File.WriteAllText(paths.SettingsPath, "{ bad");
+        Assert.Equal(ThemeChoice.System, Platform.AppSettings.Load(paths.SettingsPath).Theme);
+        var test = AppPaths.Create(_dir, "store");                  // MRM_STORE_PATH
+        Assert.True(test.IsTestStore);
+        Assert.Equal(Path.GetFullPath("store"), test.DataDirectory);
+        Assert.False(AppPaths.Create(_dir, " ").IsTestStore);
     }
 
     [Fact]
