@@ -106,6 +106,9 @@ public sealed class ConnectionStoreTests : IDisposable
         var item = new ConnectionItem("web", ConnectionProtocol.SSH) { Host = "h", Port = 2222, Icon = ItemIcon.Cloud };
         item.Ssh.JumpHost = "jump";
         store.Create(item, folder);
+        var edit = store.Item(item.Id)!.Clone();                  // as the properties panel edits
+        (edit.Rdp.ColorDepth, edit.Ssh.UseAgent) = (16, false);
+        store.UpdateProperties(edit, true);
         Assert.True(store.HasUnsavedChanges);
         Pump(() => !store.HasUnsavedChanges);                      // the save shortly after
         Assert.Contains("\"Proto\": \"SSH\"", File.ReadAllText(store.FilePath));
@@ -113,7 +116,7 @@ public sealed class ConnectionStoreTests : IDisposable
         var reopened = Store();
         Assert.Equal(store.FilePath, reopened.FilePath);
         var back = reopened.Item(item.Id)!;
-        Assert.Equal(("web", "h", 2222, ItemIcon.Cloud, "jump"), (back.Name, back.Host, back.Port, back.Icon, back.Ssh.JumpHost));
+        Assert.Equal(("web", "h", 2222, ItemIcon.Cloud, "jump", 16, false), (back.Name, back.Host, back.Port, back.Icon, back.Ssh.JumpHost, back.Rdp.ColorDepth, back.Ssh.UseAgent));
         Assert.Equal(folder, ConnectionTree.Path(reopened.Items, item.Id)[0].Id);
         Assert.False(reopened.CanUndo);
 

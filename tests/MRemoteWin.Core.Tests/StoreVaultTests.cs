@@ -104,4 +104,29 @@ public sealed class StoreVaultTests : IDisposable
         Assert.Equal(new ResolvedCredentials("own", "CORP", "bulk"), reopened.Credentials(b));
         Assert.False(reopened.HasPassword(copy));
     }
+
+    [Fact]
+    public void RecoveryRestoresTheConnectionFileAndTheVault()
+    {
+        // As the recovery window does: make a copy, put it back, open the file again / lock the vault.
+        var store = Store();
+        store.CreateVault("master", false);
+        var id = store.Create(new ConnectionItem("one", ConnectionProtocol.RDP), null);
+        store.SetPassword("old", id);
+        store.FlushPendingSave();
+        var file = store.Backups.Keep(store.FilePath)!;
+        var vault = store.Backups.Keep(store.Vault.Path)!;
+        store.Rename(id, "renamed");
+        store.SetPassword("new", id);
+        store.FlushPendingSave();
+
+        store.Backups.Restore(file);
+        Assert.True(store.Open(file.Original));
+        Assert.Equal("one", store.Item(id)!.Name);
+        store.Backups.Restore(vault);
+        store.LockVault();
+        store.UnlockVault("master", false);
+        Assert.Equal("old", store.Password(id));
+        Assert.Contains(store.Backups.List(store.FilePath), b => File.ReadAllText(b.Path).Contains("renamed"));   // what was replaced is kept
+    }
 }
