@@ -21,8 +21,6 @@ public sealed partial class PropertiesViewModel : ObservableObject {
         store.Reloaded += () => Load(_copy?.Id);
         store.Changed += () => {
             if (_copy is null) return;
-            // Colour and icon are set on the stored item (picker, tree menu); the copy takes them, or its next save would undo them.
-            if (Stored is { } stored) (_copy.Icon, _copy.Color) = (stored.Icon, stored.Color);
             RefreshPassword();
             // The dialog's ItemsControls cache their item template, so a new
             // theme's BrushKey references are edited into them but never
