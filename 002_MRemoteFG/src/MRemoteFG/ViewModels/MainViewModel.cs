@@ -651,7 +651,7 @@ public sealed class MainViewModel : ObservableObject
             prepared = ExternalApp.Prepare(item, tools, Store.Credentials(item.Id).Username);
         }
         catch (Exception ex) when (ex is FormatException or IOException or UnauthorizedAccessException
-                                       or System.Text.Json.JsonException or KeyNotFoundException
+                                       or InvalidDataException or KeyNotFoundException
                                        or InvalidOperationException)
         {
             Fail(ex.Message);
