@@ -138,5 +138,10 @@ public class ConnectionModelTests
         Assert.Equal((1024, 700, true, false, false), (plan.Width, plan.Height, plan.SmartSizing, plan.Resizable, plan.FullScreen));
         item.Rdp.Resolution = RdpResolution.Fullscreen;
         Assert.True(RdpPlan.From(item, creds, 1024, 700, 1.0).FullScreen);
+
+        // What a disconnect means for the tab: the user's own end closes it, a takeover says so.
+        Assert.Equal((true, true, false), (RdpDisconnect.EndedByUser(1, 0), RdpDisconnect.EndedByUser(3, 12), RdpDisconnect.EndedByUser(264, 0)));
+        Assert.Equal((true, false), (RdpDisconnect.TakenOver(5), RdpDisconnect.TakenOver(3)));
+        Assert.Equal(("Lost", string.Format(Strings.RdpReasonCode, 7)), (RdpDisconnect.Describe(7, " Lost "), RdpDisconnect.Describe(7, " ")));
     }
 }

@@ -150,6 +150,8 @@ public sealed class SessionManagerTests : IDisposable
         Assert.Equal(P(2), sessions.ActivePanel);
         sessions.ActivatePanel(P(1));
         Assert.Same(c, sessions.Active);                           // its last active tab again
+        sessions.MoveToPanel(a.Id, P(1));                          // back to an earlier panel: its end
+        Assert.Equal(["b", "c", "a", "x"], Titles(sessions.Sessions));
     }
 
     [Fact]
