@@ -53,7 +53,7 @@ public partial class ExternalToolsWindow : AppWindow
             _loadFailed = false;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
-                                     or FormatException or System.Text.Json.JsonException
+                                     or FormatException or InvalidDataException
                                      or InvalidOperationException or KeyNotFoundException)
         {
             // Saving is off so the unreadable file is not overwritten; say why.

@@ -149,7 +149,7 @@ public sealed partial class PropertiesViewModel : ObservableObject {
         get {
             try {
                 return new ExternalToolLibrary(_store.Paths.ExternalToolsPath).Tools.Select(t => t.Name).ToArray();
-            } catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or FormatException or System.Text.Json.JsonException or KeyNotFoundException or InvalidOperationException) {
+            } catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or FormatException or System.IO.InvalidDataException or KeyNotFoundException or InvalidOperationException) {
                 return [];
             }
         }
@@ -212,7 +212,7 @@ public sealed partial class PropertiesViewModel : ObservableObject {
             OnPropertyChanged(nameof(SelectedSshProfile));
             OnPropertyChanged(nameof(HasSshProfile));
             OnPropertyChanged(nameof(ProfileName));
-        } catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or FormatException or System.Text.Json.JsonException or ArgumentException or InvalidOperationException or KeyNotFoundException) {
+        } catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or FormatException or System.IO.InvalidDataException or ArgumentException or InvalidOperationException or KeyNotFoundException) {
             SshProfileStatus = ex.Message;
         }
         OnPropertyChanged(nameof(SshProfileStatus));
