@@ -103,9 +103,9 @@ public class SshTests
         var asked = new List<AskPassQuestion>();
         string? stored = "s3cret";
         var responder = AskPassResponder.ForConnection(new SshOptions(), () => stored,
-            q => { asked.Add(q); return Task.FromResult<string?>("typed"); }, "bob@srv's password:");
+            q => { asked.Add(q); return Task.FromResult<string?>("typed"); }, "bob@Srv's password:");
 
-        Assert.Equal("s3cret", await responder.AnswerAsync("bob@srv's password: "));
+        Assert.Equal("s3cret", await responder.AnswerAsync("bob@srv's password: "));   // ssh lowercases the host
         // Asked again: the stored one was refused, so the user types it.
         Assert.Equal("typed", await responder.AnswerAsync("bob@srv's password: "));
         await responder.AnswerAsync("ops@bastion's password: ");

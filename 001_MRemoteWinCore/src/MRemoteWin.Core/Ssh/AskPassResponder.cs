@@ -38,7 +38,8 @@ public sealed class AskPassResponder
     public Task<string?> AnswerAsync(string prompt)
     {
         var text = prompt.Trim();
-        if (string.Equals(text, _passwordPrompt, StringComparison.Ordinal))
+        // ssh lowercases the host name it puts in the prompt.
+        if (string.Equals(text, _passwordPrompt, StringComparison.OrdinalIgnoreCase))
         {
             // A second ask means ssh refused the stored password: the user types one.
             if (!_passwordSent && _storedPassword() is { Length: > 0 } stored)
