@@ -212,6 +212,8 @@ public partial class SftpWindow : AppWindow
             _process?.Dispose();
             _connecting = _connected = false;
             StopAskPass();
+            // The status points to the log for why: ssh's last words, kept by SftpProcess.
+            Logging.AppLog.Store.Add(LogLevel.Error, LogSource.Connection, ex.Message, _item.Id, _item.Name);
             Status.Text = Strings.SftpConnectFailed;
             Controls();
         }
