@@ -78,7 +78,7 @@ public sealed class MainViewModel : ObservableObject
         Logs = new LogsViewModel(_log, Tree, store, dialogs, logsOptions ?? LogsOptions.Immediate);
 
         OpenSettingsCommand = new RelayCommand(() => _dialogs.ShowSettings(CreateSettings()));
-        CheckUpdatesCommand = new RelayCommand(() => _updates?.CheckNowAsync(), () => _updates?.Enabled ?? false);
+        CheckUpdatesCommand = new RelayCommand(() => _updates?.CheckNowAsync(), () => _updates is not null);
 
         Sessions.Sessions.CollectionChanged += (_, _) => SyncTabs();
         Sessions.ActiveChanged += SyncTabs;
