@@ -7,7 +7,7 @@ public class AutoHidePolicyTests
     private static TimeSpan Ms(int ms) => TimeSpan.FromMilliseconds(ms);
 
     [Fact]
-    public void Drawer_closes_a_while_after_the_cursor_leaves_unless_held()
+    public void DrawerClosesAWhileAfterTheCursorLeavesUnlessHeld()
     {
         var policy = new AutoHidePolicy();
         var changes = 0;
@@ -49,7 +49,7 @@ public class AutoHidePolicyTests
     }
 
     [Fact]
-    public void Window_placement_is_kept_and_pulled_back_onto_the_screen()
+    public void WindowPlacementIsKeptAndPulledBackOntoTheScreen()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("mrm-window-").FullName, "window.json");
         try

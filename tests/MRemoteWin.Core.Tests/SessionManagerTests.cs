@@ -37,7 +37,7 @@ public sealed class SessionManagerTests : IDisposable
     private static string[] Titles(IEnumerable<Session> sessions) => sessions.Select(s => s.Title).ToArray();
 
     [Fact]
-    public void Open_reuses_the_tab_unless_a_new_one_is_asked_and_picks_the_panel()
+    public void OpenReusesTheTabUnlessANewOneIsAskedAndPicksThePanel()
     {
         _store.CreateVault("master", false);
         var a = Add("a");
@@ -65,7 +65,7 @@ public sealed class SessionManagerTests : IDisposable
     }
 
     [Fact]
-    public void Vault_gate_and_trust_prompt_stop_the_open()
+    public void VaultGateAndTrustPromptStopTheOpen()
     {
         var risky = Add("r", edit: i => i.Rdp.RedirectDrives = true);
         var sessions = Manager();
@@ -88,7 +88,7 @@ public sealed class SessionManagerTests : IDisposable
     }
 
     [Fact]
-    public void Panels_are_created_renamed_and_closed_with_their_tabs()
+    public void PanelsAreCreatedRenamedAndClosedWithTheirTabs()
     {
         var sessions = Manager();
         var changes = 0;
@@ -122,7 +122,7 @@ public sealed class SessionManagerTests : IDisposable
     }
 
     [Fact]
-    public void Tabs_move_reorder_and_selection_wraps()
+    public void TabsMoveReorderAndSelectionWraps()
     {
         var sessions = Manager();
         var a = sessions.Open(Add("a"), false)!;
@@ -155,7 +155,7 @@ public sealed class SessionManagerTests : IDisposable
     }
 
     [Fact]
-    public void Reconnect_restarts_the_same_tab_with_current_settings()
+    public void ReconnectRestartsTheSameTabWithCurrentSettings()
     {
         var item = Add("a");
         var sessions = Manager();
@@ -180,7 +180,7 @@ public sealed class SessionManagerTests : IDisposable
     }
 
     [Fact]
-    public void States_and_log_lines_tell_a_clean_end_from_a_failure()
+    public void StatesAndLogLinesTellACleanEndFromAFailure()
     {
         var log = new LogStore(null);
         var sessions = Manager();
