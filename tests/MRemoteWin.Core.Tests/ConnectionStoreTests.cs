@@ -223,8 +223,15 @@ public sealed class ConnectionStoreTests : IDisposable
         Assert.True(store.HasUnsavedChanges);
         Assert.NotNull(error);
         Assert.DoesNotContain("\"x\"", File.ReadAllText(path));
-        Assert.True(store.SaveAs(Path.Combine(_dir, "rw.json")));
+        var rw = Path.Combine(_dir, "rw.json");
+        Assert.True(store.SaveAs(rw));
         Assert.False(store.IsReadOnly);
+        bool? seen = null;                                       // the title reads it on Changed
+        store.Changed += () => seen = store.IsReadOnly;
+        File.WriteAllText(rw, "{\"Version\": 1, \"Items\": []}");
+        File.SetAttributes(rw, FileAttributes.ReadOnly);
+        store.CheckForExternalChange();
+        Assert.True(seen);
     }
 
     [Fact]

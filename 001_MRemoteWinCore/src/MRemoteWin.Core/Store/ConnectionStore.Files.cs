@@ -192,8 +192,9 @@ public sealed partial class ConnectionStore
     {
         try
         {
-            Replace(Parse(bytes), bytes);
+            // Before Replace raises Changed, so its handlers see the file's state as it now is.
             IsReadOnly = new FileInfo(FilePath).IsReadOnly;
+            Replace(Parse(bytes), bytes);
             Info(string.Format(Strings.FileReloaded, DisplayName));
         }
         catch (Exception ex) when (ex is JsonException or NotSupportedException)
