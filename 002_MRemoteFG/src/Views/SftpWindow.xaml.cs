@@ -302,7 +302,9 @@ public partial class SftpWindow : AppWindow
                         : File.Exists(job.Local);
                     if (overwrite && !await Dispatcher.InvokeAsync(() => ConfirmOverwrite(job)))
                     {
+                        // No transfer ran to report its end: Fail settles the cancel as Cancelled now.
                         _queue.Cancel(job.Id);
+                        _queue.Fail(job.Id, Strings.SftpCancelled);
                         return;
                     }
                     var last = DateTime.MinValue;
