@@ -25,7 +25,7 @@ public sealed partial class PropertiesViewModel : ObservableObject {
             // The dialog's ItemsControls cache their item template, so a new
             // theme's BrushKey references are edited into them but never
             // re-realized; refetching the whole list snaps the brushes over.
-            foreach (var p in new[] { nameof(ColorOptions), nameof(IconGroups), nameof(IconGlyph), nameof(IconTitle), nameof(IconBrush) })
+            foreach (var p in new[] { nameof(ColorOptions), nameof(IconGroups), nameof(IconGlyph), nameof(IconTitle), nameof(IconBrush), nameof(PathText), nameof(ShowInheritUsername), nameof(ShowInheritDomain) })
                 OnPropertyChanged(p);
         };
     }
