@@ -15,11 +15,12 @@ public sealed class AppKeyGesture(Key key, ModifierKeys modifiers) : KeyGesture(
     /// <inheritdoc/>
     public override bool Matches(object targetElement, InputEventArgs inputEventArgs)
         => base.Matches(targetElement, inputEventArgs)
-           && !(Shortcut.BelongsToTerminal(Key, Modifiers) && TerminalHasKeyboard());
+           && !(Shortcut.BelongsToTerminal(Key, Modifiers) && InTerminal(inputEventArgs.OriginalSource as DependencyObject));
 
-    private static bool TerminalHasKeyboard()
+    // From the key's source, not Keyboard.FocusedElement: WebView2 passes the keyboard on to its
+    // browser and raises the keys it forwards from itself, so it never holds WPF's focus.
+    private static bool InTerminal(DependencyObject? element)
     {
-        var element = Keyboard.FocusedElement as DependencyObject;
         while (element is not null and not TerminalView)
             element = (element is Visual ? VisualTreeHelper.GetParent(element) : null)
                       ?? LogicalTreeHelper.GetParent(element);
