@@ -147,7 +147,7 @@ public sealed class LogStore : IDisposable
     private void Prune()
     {
         var older = Directory.GetFiles(_directory!, ArchivePrefix + "*.log")
-            .OrderByDescending(Path.GetFileName, StringComparer.Ordinal)
+            .OrderByDescending(Path.GetFileNameWithoutExtension, StringComparer.Ordinal) // a "-n" twin of a stamp is the newer
             .Skip(Math.Max(0, _maxFiles - 1));
         foreach (var file in older) File.Delete(file);
     }
