@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
 using System.Windows.Threading;
 using MRemoteWin.ViewModels;
 
@@ -31,9 +30,6 @@ public partial class TitleRow : UserControl
             if (e.OldValue is MainViewModel old) old.PropertyChanged -= OnVmChanged;
             if (e.NewValue is MainViewModel vm) vm.PropertyChanged += OnVmChanged;
         };
-        // The window's own title (taskbar, Alt+Tab) names the open file too.
-        Loaded += (_, _) => Window.GetWindow(this)?.SetBinding(Window.TitleProperty,
-            new Binding(nameof(MainViewModel.Title)));
     }
 
     private MainViewModel? Vm => DataContext as MainViewModel;
