@@ -47,7 +47,7 @@ public sealed class ExternalToolLaunch(string executable, IReadOnlyList<string> 
     public IReadOnlyList<string> Arguments { get; } = arguments;
 
     /// <summary>The command as one line, quoted the way Windows splits it, to show before running.</summary>
-    public string Preview => string.Join(" ", new[] { Executable }.Concat(Arguments).Select(Quote));
+    public string Preview => string.Join(" ", new[] { Executable }.Concat(Arguments).Select(SshLaunch.Quote));
 
     /// <summary>Starts the program itself, no shell between: each argument reaches it unchanged.</summary>
     public ProcessStartInfo StartInfo()
@@ -55,21 +55,6 @@ public sealed class ExternalToolLaunch(string executable, IReadOnlyList<string> 
         var start = new ProcessStartInfo(Executable) { UseShellExecute = false };
         foreach (var argument in Arguments) start.ArgumentList.Add(argument);
         return start;
-    }
-
-    private static string Quote(string text)
-    {
-        if (text.Length > 0 && !text.Any(c => char.IsWhiteSpace(c) || c == '"')) return text;
-        var quoted = new StringBuilder("\"");
-        var slashes = 0;
-        foreach (var c in text)
-        {
-            if (c == '\\') { slashes++; continue; }
-            // Backslashes double only before a quote, which is escaped itself.
-            quoted.Append('\\', c == '"' ? slashes * 2 + 1 : slashes).Append(c);
-            slashes = 0;
-        }
-        return quoted.Append('\\', slashes * 2).Append('"').ToString();
     }
 }
 

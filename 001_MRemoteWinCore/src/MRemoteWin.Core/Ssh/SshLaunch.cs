@@ -105,22 +105,24 @@ public sealed class SshLaunch
     public static string CommandLine(string exe, IEnumerable<string> args)
     {
         var line = new StringBuilder().Append('"').Append(exe).Append('"');
-        foreach (var arg in args)
-        {
-            line.Append(' ');
-            if (arg.Length > 0 && arg.IndexOfAny([' ', '\t', '\n', '\v', '"']) < 0) { line.Append(arg); continue; }
-            line.Append('"');
-            var slashes = 0;
-            foreach (var c in arg)
-            {
-                if (c == '\\') { slashes++; continue; }
-                // Backslashes before a quote are doubled, and the quote escaped.
-                line.Append('\\', c == '"' ? slashes * 2 + 1 : slashes).Append(c);
-                slashes = 0;
-            }
-            line.Append('\\', slashes * 2).Append('"');
-        }
+        foreach (var arg in args) line.Append(' ').Append(Quote(arg));
         return line.ToString();
+    }
+
+    /// <summary>One argument as the C runtime parses it back: as it is when it holds no blank or quote, else quoted.</summary>
+    internal static string Quote(string arg)
+    {
+        if (arg.Length > 0 && !arg.Any(c => char.IsWhiteSpace(c) || c == '"')) return arg;
+        var quoted = new StringBuilder("\"");
+        var slashes = 0;
+        foreach (var c in arg)
+        {
+            if (c == '\\') { slashes++; continue; }
+            // Backslashes double only before a quote, which is escaped itself.
+            quoted.Append('\\', c == '"' ? slashes * 2 + 1 : slashes).Append(c);
+            slashes = 0;
+        }
+        return quoted.Append('\\', slashes * 2).Append('"').ToString();
     }
 
     /// <summary>A CreateProcess Unicode environment block: sorted <c>name=value</c> entries, each ended by NUL, then a NUL.</summary>
