@@ -15,8 +15,6 @@ public sealed record BackupEntry(string Path, string Original, DateTime Taken);
 /// </summary>
 public sealed class Backups(string directory, int keepPerFile = 5)
 {
-    private const string Stamp = "yyyyMMdd-HHmmss-fff";
-
     public string Directory { get; } = directory;
 
     /// <summary>Copies the file as it is now, if it exists; older copies past the limit go.</summary>
@@ -24,23 +22,18 @@ public sealed class Backups(string directory, int keepPerFile = 5)
     {
         if (!File.Exists(path)) return null;
         System.IO.Directory.CreateDirectory(Directory);
-        var name = Path.GetFileName(path);
-        var copy = Path.Combine(Directory, $"{name}.{DateTime.Now.ToString(Stamp, CultureInfo.InvariantCulture)}.bak");
-        for (var n = 1; File.Exists(copy); n++)
-            copy = Path.Combine(Directory, $"{name}.{DateTime.Now.ToString(Stamp, CultureInfo.InvariantCulture)}-{n}.bak");
+        var copy = StampedFiles.NewPath(Directory, Path.GetFileName(path) + ".", DateTimeOffset.Now, ".bak");
         File.Copy(path, copy);
         foreach (var old in List(path).Skip(keepPerFile)) File.Delete(old.Path);
         return new BackupEntry(copy, path, File.GetLastWriteTime(copy));
     }
 
-    /// <summary>The kept copies of a file, newest first (a same-moment copy's "-n" suffix sorts after its stamp).</summary>
+    /// <summary>The kept copies of a file, newest first.</summary>
     public IReadOnlyList<BackupEntry> List(string path)
     {
         if (!System.IO.Directory.Exists(Directory)) return [];
-        var name = Path.GetFileName(path);
-        return System.IO.Directory.GetFiles(Directory, name + ".*.bak")
+        return StampedFiles.NewestFirst(Directory, Path.GetFileName(path) + ".", ".bak")
             .Select(f => new BackupEntry(f, path, File.GetLastWriteTime(f)))
-            .OrderByDescending(e => Path.GetFileNameWithoutExtension(e.Path), StringComparer.Ordinal)
             .ToList();
     }
 
@@ -51,4 +44,26 @@ public sealed class Backups(string directory, int keepPerFile = 5)
         Keep(entry.Original);
         AtomicFile.Write(entry.Original, bytes);
     }
+}
+
+/// <summary>
+/// Files named after the moment they were made: prefix, stamp, extension. A file made in the same
+/// moment as another gets "-n" after the stamp, which sorts it after its twin, so the names' ordinal
+/// order is the files' age.
+/// </summary>
+internal static class StampedFiles
+{
+    /// <summary>A path in the folder that no file holds yet, stamped with <paramref name="time"/>.</summary>
+    public static string NewPath(string directory, string prefix, DateTimeOffset time, string extension)
+    {
+        var stamped = prefix + time.ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture);
+        var path = Path.Combine(directory, stamped + extension);
+        for (var n = 1; File.Exists(path); n++) path = Path.Combine(directory, $"{stamped}-{n}{extension}");
+        return path;
+    }
+
+    /// <summary>The folder's files with the prefix and extension, newest first.</summary>
+    public static IEnumerable<string> NewestFirst(string directory, string prefix, string extension) =>
+        Directory.GetFiles(directory, prefix + "*" + extension)
+            .OrderByDescending(Path.GetFileNameWithoutExtension, StringComparer.Ordinal);
 }

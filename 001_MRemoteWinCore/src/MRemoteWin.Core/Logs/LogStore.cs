@@ -137,18 +137,13 @@ public sealed class LogStore : IDisposable
     /// <summary>Moves latest.log aside under the time it ends, then drops the oldest files past the limit.</summary>
     private void Roll()
     {
-        var stamp = _clock().ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture);
-        var target = Path.Combine(_directory!, $"{ArchivePrefix}{stamp}.log");
-        for (var i = 1; File.Exists(target); i++) target = Path.Combine(_directory!, $"{ArchivePrefix}{stamp}-{i}.log");
-        File.Move(Path.Combine(_directory!, LatestFileName), target);
+        File.Move(Path.Combine(_directory!, LatestFileName), StampedFiles.NewPath(_directory!, ArchivePrefix, _clock(), ".log"));
         Prune();
     }
 
     private void Prune()
     {
-        var older = Directory.GetFiles(_directory!, ArchivePrefix + "*.log")
-            .OrderByDescending(Path.GetFileNameWithoutExtension, StringComparer.Ordinal) // a "-n" twin of a stamp is the newer
-            .Skip(Math.Max(0, _maxFiles - 1));
+        var older = StampedFiles.NewestFirst(_directory!, ArchivePrefix, ".log").Skip(Math.Max(0, _maxFiles - 1));
         foreach (var file in older) File.Delete(file);
     }
 
