@@ -72,13 +72,13 @@ public sealed partial class ConnectionStore : IDisposable
     /// <summary>The item with this id anywhere in the tree, or null.</summary>
     public ConnectionItem? Item(Guid id)
     {
-        _index ??= _items.SelectMany(i => ConnectionTree.Descendants(i).Prepend(i)).ToDictionary(i => i.Id);
+        _index ??= AllItems().ToDictionary(i => i.Id);
         return _index.GetValueOrDefault(id);
     }
 
     /// <summary>How many connections each folder holds, its subfolders' included.</summary>
     public IReadOnlyDictionary<Guid, int> FolderCounts => _counts ??=
-        _items.SelectMany(i => ConnectionTree.Descendants(i).Prepend(i)).Where(i => i.IsFolder)
+        AllItems().Where(i => i.IsFolder)
             .ToDictionary(f => f.Id, f => ConnectionTree.Descendants(f).Count(i => !i.IsFolder));
 
     private void RaiseChanged()
