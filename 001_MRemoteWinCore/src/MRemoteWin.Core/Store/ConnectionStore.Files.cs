@@ -123,10 +123,7 @@ public sealed partial class ConnectionStore
             return null;
         }
         var folder = ConnectionItem.Folder(Path.GetFileNameWithoutExtension(path));
-        // Ids already in the tree are made new; the others keep theirs, and with them their passwords.
-        var taken = AllItems().Select(i => i.Id).ToHashSet();
-        foreach (var item in items.SelectMany(i => ConnectionTree.Descendants(i).Prepend(i)))
-            if (!taken.Add(item.Id)) item.Id = Guid.NewGuid();
+        RenewTakenIds(items.SelectMany(i => ConnectionTree.Descendants(i).Prepend(i)));
         folder.Children = items;
         Record(folder.Id);
         _items.Add(folder);

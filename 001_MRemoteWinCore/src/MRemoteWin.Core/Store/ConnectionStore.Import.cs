@@ -16,14 +16,9 @@ public sealed partial class ConnectionStore
         var folder = ConnectionItem.Folder(Path.GetFileNameWithoutExtension(fileName));
         folder.IsExpanded = true;
         folder.Children!.AddRange(result.Items.Select(i => i.Clone()));
-        var taken = AllItems().Select(i => i.Id).ToHashSet();
         var passwords = new Dictionary<Guid, string>();
-        foreach (var item in ConnectionTree.Descendants(folder))
-        {
-            var imported = item.Id;
-            if (!taken.Add(item.Id)) taken.Add(item.Id = Guid.NewGuid());
-            if (result.Passwords.TryGetValue(imported, out var password)) passwords[item.Id] = password;
-        }
+        foreach (var (imported, id) in RenewTakenIds(ConnectionTree.Descendants(folder)))
+            if (result.Passwords.TryGetValue(imported, out var password)) passwords[id] = password;
 
         Record(folder.Id);
         _items.Add(folder);
@@ -34,6 +29,21 @@ public sealed partial class ConnectionStore
         }
         Edited();
         return folder.Id;
+    }
+
+    /// <summary>Gives the imported items whose ids the tree already has new ones; the others keep theirs, and
+    /// with them their passwords. Returns each item's id as imported and as it is now.</summary>
+    private List<(Guid Imported, Guid Id)> RenewTakenIds(IEnumerable<ConnectionItem> items)
+    {
+        var taken = AllItems().Select(i => i.Id).ToHashSet();
+        var ids = new List<(Guid, Guid)>();
+        foreach (var item in items)
+        {
+            var imported = item.Id;
+            if (!taken.Add(item.Id)) item.Id = Guid.NewGuid();
+            ids.Add((imported, item.Id));
+        }
+        return ids;
     }
 
     /// <summary>Stores the imported passwords for the connections in the tree that match an imported
