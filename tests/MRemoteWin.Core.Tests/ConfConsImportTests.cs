@@ -121,8 +121,7 @@ public class ConfConsImportTests : IDisposable
     [Fact]
     public void StoreTakesTheImportAsAFolderAndRefreshesPasswordsOfMatchingConnections()
     {
-        using var store = new ConnectionStore(AppPaths.Create(_dir, Path.Combine(_dir, "store")), new MemoryVaultKeyStore(),
-            ConnectionTrust.InMemory(), a => a(), watch: false, settleMs: 0);
+        using var store = ConnectionStoreTests.NewStore(_dir, a => a());
         store.CreateVault("master", false);
         Guid a = Guid.NewGuid(), b = Guid.NewGuid();
         var path = Write("", Node("a", a.ToString(), Seal("pa", "mR3m")) + Node("b", b.ToString(), Seal("pb", "mR3m")));

@@ -18,8 +18,8 @@ public sealed class ConnectionStoreTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    internal static ConnectionStore NewStore(string dir, Action<Action> dispatch, bool watch = false) =>
-        new(AppPaths.Create(dir, Path.Combine(dir, "store")), new MemoryVaultKeyStore(), ConnectionTrust.InMemory(), dispatch, watch, 100);
+    internal static ConnectionStore NewStore(string dir, Action<Action> dispatch, bool watch = false, IVaultKeyStore? keys = null) =>
+        new(AppPaths.Create(dir, Path.Combine(dir, "store")), keys ?? new MemoryVaultKeyStore(), ConnectionTrust.InMemory(), dispatch, watch, 100);
 
     private ConnectionStore Store(bool watch = false)
     {

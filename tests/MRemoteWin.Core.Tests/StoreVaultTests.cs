@@ -17,8 +17,7 @@ public sealed class StoreVaultTests : IDisposable
 
     private ConnectionStore Store()
     {
-        var store = new ConnectionStore(AppPaths.Create(_dir, Path.Combine(_dir, "store")), _keys,
-            ConnectionTrust.InMemory(), _ => { }, false, 100);   // saves only when flushed
+        var store = ConnectionStoreTests.NewStore(_dir, _ => { }, keys: _keys);   // saves only when flushed
         _stores.Add(store);
         return store;
     }
