@@ -264,13 +264,8 @@ public sealed class ConnectionStoreTests : IDisposable
         Assert.False(LegacyImport.Run(legacy, paths.DataDirectory));
         Assert.Equal("{}", File.ReadAllText(paths.SettingsPath));
 
-        // The settings the start reads (language, theme, log level): missing keys and a bad file are the defaults.
+        // The settings the start reads (language, theme, log level): missing keys are the defaults (SettingsTests saves and breaks them).
         Assert.Equal(new Platform.AppSettings(), Platform.AppSettings.Load(paths.SettingsPath));
-        new Platform.AppSettings(ThemeChoice.Dark, Language: LanguageChoice.Turkish, StretchedScaling: true).Save(paths.SettingsPath);
-        Assert.Equal((ThemeChoice.Dark, LanguageChoice.Turkish, true),
-            Platform.AppSettings.Load(paths.SettingsPath) is var s ? (s.Theme, s.Language, s.StretchedScaling) : default);
-        File.WriteAllText(paths.SettingsPath, "{ bad");
-        Assert.Equal(ThemeChoice.System, Platform.AppSettings.Load(paths.SettingsPath).Theme);
         var test = AppPaths.Create(_dir, "store");                  // MRM_STORE_PATH
         Assert.True(test.IsTestStore);
         Assert.Equal(Path.GetFullPath("store"), test.DataDirectory);
