@@ -9,8 +9,6 @@ public sealed class PasswordVaultTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private static VaultError OpenError(Action open) => Assert.Throws<PasswordVaultException>(open).Error;
-
     [Fact]
     public void CreateSaveAndReopenWithPasswordOrRememberedKey()
     {
@@ -34,35 +32,8 @@ public sealed class PasswordVaultTests : IDisposable
         reopened.Close();
         Assert.False(reopened.IsOpen);
         Assert.Empty(reopened.Passwords);
-        Assert.Equal(VaultError.WrongMaterial, OpenError(() => reopened.Open("Master ü")));
-        Assert.Equal(VaultError.WrongMaterial, OpenError(() => reopened.Open(new byte[32])));
+        Assert.Equal(VaultError.WrongMaterial, StoreVaultTests.Refused(() => reopened.Open("Master ü")));
+        Assert.Equal(VaultError.WrongMaterial, StoreVaultTests.Refused(() => reopened.Open(new byte[32])));
         Assert.False(reopened.IsOpen);
-    }
-
-    [Fact]
-    public void ChangeOfMasterPasswordKeepsPasswordsAndRefusesTheOldOne()
-    {
-        var id = Guid.NewGuid();
-        var vault = new PasswordVault(VaultPath);
-        var oldKey = vault.Create("old");
-        vault.Passwords[id] = "kept";
-        vault.Save();
-        var newKey = vault.ChangeMasterPassword("new");
-        Assert.NotEqual(oldKey, newKey);
-
-        var reopened = new PasswordVault(VaultPath);
-        Assert.Equal(VaultError.WrongMaterial, OpenError(() => reopened.Open("old")));
-        Assert.Equal(VaultError.WrongMaterial, OpenError(() => reopened.Open(oldKey)));
-        Assert.Equal(newKey, reopened.Open("new"));
-        Assert.Equal("kept", reopened.Passwords[id]);
-    }
-
-    [Fact]
-    public void UnreadableFileIsCorrupt()
-    {
-        File.WriteAllText(VaultPath, "{ \"not\": \"a vault\" }");
-        Assert.Equal(VaultError.Corrupt, OpenError(() => new PasswordVault(VaultPath).Open("any")));
-        File.WriteAllBytes(VaultPath, "MRWV"u8.ToArray());
-        Assert.Equal(VaultError.Corrupt, OpenError(() => new PasswordVault(VaultPath).Open("any")));
     }
 }

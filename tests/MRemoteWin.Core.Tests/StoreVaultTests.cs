@@ -22,7 +22,7 @@ public sealed class StoreVaultTests : IDisposable
         return store;
     }
 
-    private static VaultError Refused(Action unlock) => Assert.Throws<PasswordVaultException>(unlock).Error;
+    internal static VaultError Refused(Action unlock) => Assert.Throws<PasswordVaultException>(unlock).Error;
 
     [Fact]
     public void VaultLifeCycle()
