@@ -105,7 +105,7 @@ public sealed class LogStore : IDisposable
     public static string ExportText(IEnumerable<LogEntry> entries, LogExportInfo info, string description, DateTimeOffset now)
     {
         var text = new StringBuilder()
-            .AppendLine($"mRemoteFG {info.AppVersion}")
+            .AppendLine($"{AppInfo.Name} {info.AppVersion}")
             .AppendLine($"OS: {info.OsVersion} ({info.Architecture})")
             .AppendLine($"Log: {description}")
             .AppendLine($"Exported: {now.ToString("yyyy-MM-dd HH:mm:ss zzz", CultureInfo.InvariantCulture)}")
