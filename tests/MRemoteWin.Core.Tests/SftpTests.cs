@@ -9,9 +9,7 @@ public class SftpTests : IDisposable
 
     public SftpTests()
     {
-        var environment = Environment.GetEnvironmentVariables().Cast<System.Collections.DictionaryEntry>()
-            .ToDictionary(e => (string)e.Key, e => (string?)e.Value ?? "");
-        _process = new SftpProcess("/usr/lib/openssh/sftp-server", [], environment);
+        _process = new SftpProcess("/usr/lib/openssh/sftp-server", [], SshTests.CurrentEnvironment());
         _process.Client.Initialize();
         _process.Authenticated();
     }

@@ -67,9 +67,7 @@ public class SshTests
                 return Task.FromResult<string?>("pass phrase");
             }, "bob@srv's password:");
             await using var server = new AskPassServer(responder.AnswerAsync);
-            var environment = SshLaunch.BuildEnvironment(
-                Environment.GetEnvironmentVariables().Cast<System.Collections.DictionaryEntry>()
-                    .ToDictionary(e => (string)e.Key, e => (string?)e.Value ?? ""), script, server.PipeName);
+            var environment = SshLaunch.BuildEnvironment(CurrentEnvironment(), script, server.PipeName);
             Assert.Equal("force", environment["SSH_ASKPASS_REQUIRE"]);
 
             // ssh-keygen reads the passphrase the way ssh does: through SSH_ASKPASS when forced.
@@ -79,6 +77,11 @@ public class SshTests
         }
         finally { Directory.Delete(dir, true); }
     }
+
+    /// <summary>This process's environment, as the program hands it to ssh.</summary>
+    internal static Dictionary<string, string> CurrentEnvironment() =>
+        Environment.GetEnvironmentVariables().Cast<System.Collections.DictionaryEntry>()
+            .ToDictionary(e => (string)e.Key, e => (string?)e.Value ?? "");
 
     private static string Run(string exe, string[] args, Dictionary<string, string>? environment)
     {
