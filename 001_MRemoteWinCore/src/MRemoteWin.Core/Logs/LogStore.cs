@@ -105,7 +105,7 @@ public sealed class LogStore : IDisposable
     public static string ExportText(IEnumerable<LogEntry> entries, LogExportInfo info, string description, DateTimeOffset now)
     {
         var text = new StringBuilder()
-            .AppendLine($"mRemoteFG {info.AppVersion}")
+            .AppendLine($"{AppInfo.Name} {info.AppVersion}")
             .AppendLine($"OS: {info.OsVersion} ({info.Architecture})")
             .AppendLine($"Log: {description}")
             .AppendLine($"Exported: {now.ToString("yyyy-MM-dd HH:mm:ss zzz", CultureInfo.InvariantCulture)}")
@@ -137,18 +137,13 @@ public sealed class LogStore : IDisposable
     /// <summary>Moves latest.log aside under the time it ends, then drops the oldest files past the limit.</summary>
     private void Roll()
     {
-        var stamp = _clock().ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture);
-        var target = Path.Combine(_directory!, $"{ArchivePrefix}{stamp}.log");
-        for (var i = 1; File.Exists(target); i++) target = Path.Combine(_directory!, $"{ArchivePrefix}{stamp}-{i}.log");
-        File.Move(Path.Combine(_directory!, LatestFileName), target);
+        File.Move(Path.Combine(_directory!, LatestFileName), StampedFiles.NewPath(_directory!, ArchivePrefix, _clock(), ".log"));
         Prune();
     }
 
     private void Prune()
     {
-        var older = Directory.GetFiles(_directory!, ArchivePrefix + "*.log")
-            .OrderByDescending(Path.GetFileNameWithoutExtension, StringComparer.Ordinal) // a "-n" twin of a stamp is the newer
-            .Skip(Math.Max(0, _maxFiles - 1));
+        var older = StampedFiles.NewestFirst(_directory!, ArchivePrefix, ".log").Skip(Math.Max(0, _maxFiles - 1));
         foreach (var file in older) File.Delete(file);
     }
 
