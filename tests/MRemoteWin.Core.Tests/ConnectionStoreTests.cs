@@ -199,6 +199,13 @@ public sealed class ConnectionStoreTests : IDisposable
         store.ResolveConflictReload();
         Assert.Equal(["mine2", "theirs3"], Names(store.Items));
         Assert.False(store.HasUnsavedChanges);
+
+        store.Rename(store.Items[0].Id, "mine4");                // the pending save comes before the watcher
+        outside.Rename(outside.Items[1].Id, "theirs4");
+        outside.SaveNow();
+        store.FlushPendingSave();
+        Assert.True(store.Conflict);
+        Assert.Contains("theirs4", File.ReadAllText(store.FilePath));
     }
 
     [Fact]

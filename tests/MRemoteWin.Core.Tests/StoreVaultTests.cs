@@ -127,5 +127,11 @@ public sealed class StoreVaultTests : IDisposable
         store.UnlockVault("master", false);
         Assert.Equal("old", store.Password(id));
         Assert.Contains(store.Backups.List(store.FilePath), b => File.ReadAllText(b.Path).Contains("renamed"));   // what was replaced is kept
+
+        var twin = Path.Combine(Directory.CreateDirectory(Path.Combine(_dir, "elsewhere")).FullName, Path.GetFileName(store.FilePath));
+        File.WriteAllText(twin, "{\"Version\": 1, \"Items\": []}");      // a same-named file in another folder
+        var twinCopy = store.Backups.Keep(twin)!;
+        Assert.Equal([twinCopy.Path], store.Backups.List(twin).Select(b => b.Path));
+        Assert.DoesNotContain(store.Backups.List(store.FilePath), b => b.Path == twinCopy.Path);
     }
 }

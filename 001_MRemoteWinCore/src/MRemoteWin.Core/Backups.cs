@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace MRemoteWin.Core;
 
@@ -22,7 +24,7 @@ public sealed class Backups(string directory, int keepPerFile = 5)
     {
         if (!File.Exists(path)) return null;
         System.IO.Directory.CreateDirectory(Directory);
-        var copy = StampedFiles.NewPath(Directory, Path.GetFileName(path) + ".", DateTimeOffset.Now, ".bak");
+        var copy = StampedFiles.NewPath(Directory, Prefix(path), DateTimeOffset.Now, ".bak");
         File.Copy(path, copy);
         foreach (var old in List(path).Skip(keepPerFile)) File.Delete(old.Path);
         return new BackupEntry(copy, path, File.GetLastWriteTime(copy));
@@ -32,7 +34,7 @@ public sealed class Backups(string directory, int keepPerFile = 5)
     public IReadOnlyList<BackupEntry> List(string path)
     {
         if (!System.IO.Directory.Exists(Directory)) return [];
-        return StampedFiles.NewestFirst(Directory, Path.GetFileName(path) + ".", ".bak")
+        return StampedFiles.NewestFirst(Directory, Prefix(path), ".bak")
             .Select(f => new BackupEntry(f, path, File.GetLastWriteTime(f)))
             .ToList();
     }
@@ -44,6 +46,11 @@ public sealed class Backups(string directory, int keepPerFile = 5)
         Keep(entry.Original);
         AtomicFile.Write(entry.Original, bytes);
     }
+
+    /// <summary>A file's copies are named after its name and a short hash of its full path, so two
+    /// same-named files in two folders keep their own copies.</summary>
+    private static string Prefix(string path) =>
+        $"{Path.GetFileName(path)}.{Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(path))), 0, 4)}.";
 }
 
 /// <summary>

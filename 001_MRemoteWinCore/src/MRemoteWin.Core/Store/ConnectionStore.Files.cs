@@ -102,11 +102,14 @@ public sealed partial class ConnectionStore
         else Save();
     }
 
-    /// <summary>Writes the edits whose save is still waiting, unless the file is read-only or in conflict.</summary>
+    /// <summary>Writes the edits whose save is still waiting, unless the file is read-only or in conflict.
+    /// A file changed outside since it was read or written raises the conflict instead of being written over.</summary>
     public void FlushPendingSave()
     {
         _saveTimer.Change(Timeout.Infinite, Timeout.Infinite);
-        if (_dirty && !IsReadOnly && !Conflict) Save();
+        if (!_dirty || IsReadOnly || Conflict) return;
+        CheckForExternalChange();
+        if (!Conflict) Save();
     }
 
     /// <summary>Adds another connection file's items as a folder named after it; returns the folder's id.</summary>

@@ -30,7 +30,7 @@ public sealed class TreeViewModel : ObservableObject
 
     public TreeNodeViewModel? Selected { get; private set; }
     public IReadOnlyList<Guid> SelectedIds =>
-        [.. Rows.Where(_selection.Contains).Select(r => r.Id)];
+        [.. Rows.Where(_selection.Contains).Concat(IsSearching ? _selection.Where(n => !Rows.Contains(n)) : []).Select(r => r.Id)];
     public event Action? SelectionChanged;
     public event Action<Guid>? RevealRequested;
 
@@ -61,7 +61,7 @@ public sealed class TreeViewModel : ObservableObject
         foreach (var id in _nodes.Keys.Where(id => !seen.Contains(id)).ToList()) _nodes.Remove(id);
         Patch(rows);
 
-        var shown = Rows.ToHashSet();
+        var shown = IsSearching ? _nodes.Values.ToHashSet() : Rows.ToHashSet();   // a search hit may sit in a closed folder
         var dropped = _selection.Where(n => !shown.Contains(n)).ToList();
         foreach (var node in dropped) node.SetSelected(false);
         var lost = _selection.RemoveAll(dropped.Contains) > 0;
