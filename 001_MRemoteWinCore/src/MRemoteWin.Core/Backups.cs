@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace MRemoteWin.Core;
 
@@ -50,7 +48,7 @@ public sealed class Backups(string directory, int keepPerFile = 5)
     /// <summary>A file's copies are named after its name and a short hash of its full path, so two
     /// same-named files in two folders keep their own copies.</summary>
     private static string Prefix(string path) =>
-        $"{Path.GetFileName(path)}.{Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(path))), 0, 4)}.";
+        $"{Path.GetFileName(path)}.{ConnectionTrust.Hash(Path.GetFullPath(path))[..8]}.";
 }
 
 /// <summary>
