@@ -158,6 +158,10 @@ public class RfbClientTests
             Assert.Equal([Failure(Strings.VncPasswordRefused)], link.Send(U32(1))); // 3.3 gives no reason
             Assert.Empty(link.Send(ServerInit(4, 4, "after")));
         }
+
+        // An empty password gives an all-zero key, which DES refuses: a failure, not an exception.
+        using (var link = new Link(""))
+            Assert.IsType<Failed>(Assert.Single(link.Send(Ascii("RFB 003.003\n"), U32(2), challenge)));
     }
 
     [Fact]

@@ -24,6 +24,7 @@ public sealed class Backups(string directory, int keepPerFile = 5)
         System.IO.Directory.CreateDirectory(Directory);
         var copy = StampedFiles.NewPath(Directory, Prefix(path), DateTimeOffset.Now, ".bak");
         File.Copy(path, copy);
+        File.SetLastWriteTime(copy, DateTime.Now); // a copy keeps its source's time; Taken is when it was made
         foreach (var old in List(path).Skip(keepPerFile)) File.Delete(old.Path);
         return new BackupEntry(copy, path, File.GetLastWriteTime(copy));
     }
@@ -58,10 +59,11 @@ public sealed class Backups(string directory, int keepPerFile = 5)
 /// </summary>
 internal static class StampedFiles
 {
-    /// <summary>A path in the folder that no file holds yet, stamped with <paramref name="time"/>.</summary>
+    /// <summary>A path in the folder that no file holds yet, stamped with <paramref name="time"/> in UTC,
+    /// so a local clock set back (daylight saving, a new time zone) does not upset the order.</summary>
     public static string NewPath(string directory, string prefix, DateTimeOffset time, string extension)
     {
-        var stamped = prefix + time.ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture);
+        var stamped = prefix + time.UtcDateTime.ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture);
         var path = Path.Combine(directory, stamped + extension);
         for (var n = 1; File.Exists(path); n++) path = Path.Combine(directory, $"{stamped}-{n}{extension}");
         return path;

@@ -94,12 +94,17 @@ public sealed partial class ConnectionStore
         return true;
     }
 
-    /// <summary>Writes unsaved edits now. A read-only file says why it cannot; a conflict is asked about again.</summary>
+    /// <summary>Writes unsaved edits now. A read-only file says why it cannot; a conflict is asked about again,
+    /// and a file changed outside since it was read or written raises one instead of being written over.</summary>
     public void SaveNow()
     {
         if (Conflict) ConflictRaised?.Invoke();
         else if (IsReadOnly) Error(string.Format(Strings.FileSaveFailed, DisplayName, Strings.FileReadOnly));
-        else Save();
+        else
+        {
+            CheckForExternalChange();
+            if (!Conflict) Save();
+        }
     }
 
     /// <summary>Writes the edits whose save is still waiting, unless the file is read-only or in conflict.

@@ -152,7 +152,9 @@ public sealed class RfbClient
             }
             case Stage.Challenge:
                 if (!Has(16)) return false;
-                reply.Write(Encrypt(Data[..16]));
+                // DES refuses a weak key, such as the all-zero one an empty password gives.
+                try { reply.Write(Encrypt(Data[..16])); }
+                catch (CryptographicException e) { return Fail(events, e.Message); }
                 Consume(16);
                 _stage = Stage.SecurityResult;
                 return true;

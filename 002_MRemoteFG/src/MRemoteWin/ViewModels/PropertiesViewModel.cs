@@ -18,7 +18,7 @@ public sealed partial class PropertiesViewModel : ObservableObject {
     public PropertiesViewModel(ConnectionStore store) {
         _store = store;
         RefreshSshProfiles();
-        store.Reloaded += () => Load(_copy?.Id);
+        store.Reloaded += () => { if (IsBulk) Load(_bulk, null); else Load(_copy?.Id); };
         store.Changed += () => {
             if (_copy is null) return;
             RefreshPassword();

@@ -192,6 +192,7 @@ internal sealed class VncSessionView : ISessionView
         while (true)
         {
             int read;
+            string? error = null;
             try
             {
                 read = await stream.ReadAsync(buffer, _cancel.Token);
@@ -200,14 +201,16 @@ internal sealed class VncSessionView : ISessionView
             {
                 // Dispose cancels the read to unblock a dead server. By the time the catch runs,
                 // _disposed is set, which stops End treating the close as a failure.
+                // A reset or other I/O error while up is a failure, not the server closing the session.
                 read = 0;
+                if (e is IOException) error = e.Message;
             }
 
             if (_disposed || _ended) return;
 
             if (read == 0)
             {
-                End(null);
+                End(error);
                 return;
             }
 
@@ -410,8 +413,8 @@ internal sealed class VncSessionView : ISessionView
             return;
         }
 
-        // With Ctrl held, letters and digits do not arrive as text, so they are sent by key.
-        if (CtrlDown && !AltDown)
+        // With Ctrl or Alt held (both is AltGr), letters and digits do not arrive as text, so they are sent by key.
+        if (CtrlDown != AltDown)
         {
             uint? collapsed = key switch
             {
