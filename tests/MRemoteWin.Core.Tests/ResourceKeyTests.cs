@@ -8,7 +8,7 @@ namespace MRemoteWin.Core.Tests;
 /// </summary>
 public class ResourceKeyTests
 {
-    private static readonly string Program = Path.Combine(RepoRoot(), "002_MRemoteFG", "src");
+    private static readonly string Program = Path.Combine(RepoRoot(), "src", "MRemoteWin");
 
     private static string RepoRoot()
     {
@@ -41,14 +41,14 @@ public class ResourceKeyTests
     [Fact]
     public void EveryStringHasAnEnglishAndATurkishEntry()
     {
-        var keys = Regex.Matches(File.ReadAllText(Path.Combine(Program, "Application", "Strings", "Strings.cs")),
+        var keys = Regex.Matches(File.ReadAllText(Path.Combine(Program, "Strings.cs")),
             "Get\\(\"([^\"]+)\"\\)").Select(m => m.Groups[1].Value).ToHashSet();
         keys.UnionWith(Enum.GetNames<ItemColor>().Select(c => $"FolderColor{c}"));
         keys.UnionWith(Enum.GetNames<ItemIcon>().Select(i => $"FolderIcon{i}"));
         keys.UnionWith(Enum.GetNames<ItemIconGroup>().Select(g => $"IconGroup{g}"));
         foreach (var file in new[] { "Strings.restext", "Strings.tr.restext" })
         {
-            var entries = File.ReadAllLines(Path.Combine(Program, "Application", "Strings", file))
+            var entries = File.ReadAllLines(Path.Combine(Program, file))
                 .Where(l => l.Contains('=') && !l.StartsWith('#') && !l.StartsWith(';'))
                 .Select(l => l[..l.IndexOf('=')].Trim()).ToHashSet();
             Assert.Empty(keys.Except(entries).Order());
