@@ -65,7 +65,7 @@ internal static class RdpKeys
     /// </summary>
     public static Func<char, (int Scancode, bool Shift)?> Layout(string klid)
     {
-        var previous = GetKeyboardLayout(0);
+        var layout = GetKeyboardLayout(0);
         var temporary = IntPtr.Zero;
         if (uint.TryParse(klid, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var id) && id != 0)
         {
@@ -73,12 +73,12 @@ internal static class RdpKeys
             var hkl = LoadKeyboardLayout(klid, KLF_NOTELLSHELL);
             if (hkl != IntPtr.Zero)
             {
-                previous = hkl;
+                layout = hkl;
                 if (!loaded.Contains(hkl)) temporary = hkl;
             }
         }
 
-        var table = Table(previous);
+        var table = Table(layout);
         if (temporary != IntPtr.Zero) UnloadKeyboardLayout(temporary);
         return c => table.TryGetValue(c, out var k) ? k : null;
     }
