@@ -282,7 +282,7 @@ internal sealed class RdpSessionView : ISessionView
         if (_rdp?.RawOcx is not IMsRdpClientNonScriptable control) return;
 
         var typing = RdpKeys.Typing(
-            "cmd /c taskkill /f /im rdpclip.exe & start rdpclip.exe",
+            RdpKeys.RestartClipboardCommand,
             RdpKeys.Layout(_plan.KeyboardLayout));
         if (typing is null) return;
         try { RdpKeys.Send(control, RdpKeys.WinR); }
