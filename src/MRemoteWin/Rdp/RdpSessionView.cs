@@ -128,7 +128,7 @@ internal sealed class RdpSessionView : ISessionView
 
         try
         {
-            dynamic ocx = _rdp.Ocx!;
+            dynamic ocx = _rdp.Ocx;
             ocx.Server = plan.Server;
             ocx.UserName = plan.UserName;
             ocx.Domain = plan.Domain;
@@ -209,7 +209,7 @@ internal sealed class RdpSessionView : ISessionView
             && applied.DesktopScale == desktop.DesktopScaleFactor) return;
 
         _applied = (width, height, desktop.DesktopScaleFactor);
-        Try(() => _rdp.Ocx!.UpdateSessionDisplaySettings(
+        Try(() => _rdp.Ocx.UpdateSessionDisplaySettings(
             (uint)width, (uint)height,
             RdpPlan.PhysicalMillimetres(width, desktop.DesktopScaleFactor),
             RdpPlan.PhysicalMillimetres(height, desktop.DesktopScaleFactor),
@@ -223,14 +223,14 @@ internal sealed class RdpSessionView : ISessionView
         _timedOut = true;
         _rdp.Visible = false;
         _session.Fail(string.Format(Strings.RdpConnectTimeout, ConnectTimeoutSeconds));
-        Try(() => _rdp.Ocx!.Disconnect());
+        Try(() => _rdp.Ocx.Disconnect());
     }
 
     private void OnIdle()
     {
         if (_disposed || _rdp is null || _plan is null) return;
         _idle = true;
-        Try(() => _rdp.Ocx!.Disconnect());
+        Try(() => _rdp.Ocx.Disconnect());
     }
 
     private void OnDisconnected(int reason)
@@ -249,8 +249,8 @@ internal sealed class RdpSessionView : ISessionView
 
         var extended = 0;
         var description = reason.ToString();
-        Try(() => extended = (int)_rdp.Ocx!.ExtendedDisconnectReason);
-        Try(() => description = (string)_rdp.Ocx!.GetErrorDescription((uint)reason, (uint)extended));
+        Try(() => extended = (int)_rdp.Ocx.ExtendedDisconnectReason);
+        Try(() => description = (string)_rdp.Ocx.GetErrorDescription((uint)reason, (uint)extended));
 
         var wasLoggedIn = _loggedIn;
         _loggedIn = false;
@@ -315,7 +315,7 @@ internal sealed class RdpSessionView : ISessionView
         {
             Try(() =>
             {
-                if ((int)_rdp.Ocx!.Connected != 0) _rdp.Ocx.Disconnect();
+                if ((int)_rdp.Ocx.Connected != 0) _rdp.Ocx.Disconnect();
             });
             _rdp.Dispose();
         }
