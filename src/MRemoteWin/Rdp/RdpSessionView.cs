@@ -102,10 +102,10 @@ internal sealed class RdpSessionView : ISessionView
         _host.IsVisibleChanged += (_, _) =>
         {
             if (_host.IsVisible)
-                _host.Dispatcher.InvokeAsync(StartConnection, System.Windows.Threading.DispatcherPriority.Loaded);
+                _host.Dispatcher.InvokeAsync(StartConnection, DispatcherPriority.Loaded);
         };
 
-        _host.Dispatcher.InvokeAsync(StartConnection, System.Windows.Threading.DispatcherPriority.Loaded);
+        _host.Dispatcher.InvokeAsync(StartConnection, DispatcherPriority.Loaded);
     }
 
     private (int Width, int Height, double Scale) DeviceSize()
