@@ -58,12 +58,12 @@ public static class CardHost
             dim.Height = bounds.Height;
         }
 
-        EventHandler followSize = (_, _) => Track();
-        SizeChangedEventHandler follow = (_, _) => Track();
+        EventHandler followMoveOrState = (_, _) => Track();
+        SizeChangedEventHandler followResize = (_, _) => Track();
 
-        owner.LocationChanged += followSize;
-        owner.SizeChanged += follow;
-        owner.StateChanged += followSize;
+        owner.LocationChanged += followMoveOrState;
+        owner.SizeChanged += followResize;
+        owner.StateChanged += followMoveOrState;
         dim.Show();
 
         try
@@ -72,9 +72,9 @@ public static class CardHost
         }
         finally
         {
-            owner.LocationChanged -= followSize;
-            owner.SizeChanged -= follow;
-            owner.StateChanged -= followSize;
+            owner.LocationChanged -= followMoveOrState;
+            owner.SizeChanged -= followResize;
+            owner.StateChanged -= followMoveOrState;
             dim.Close();
 
             // A window shown without activating leaves its owner with the keyboard when it closes;
