@@ -33,8 +33,7 @@ public class AppWindow : Window
             return;
 
         // Users who turned off client area animation in Windows get the card without it.
-        var animate = SystemParameters.ClientAreaAnimation;
-        if (!animate) return;
+        if (!SystemParameters.ClientAreaAnimation) return;
 
         var ease = new System.Windows.Media.Animation.CubicEase
         {
