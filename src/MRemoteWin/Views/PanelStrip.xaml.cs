@@ -68,14 +68,14 @@ namespace MRemoteWin.Views
 
         private void OnDragOver(object sender, DragEventArgs e)
         {
-            e.Effects = e.Data.GetDataPresent("MRemoteWin.Session")
+            e.Effects = e.Data.GetDataPresent(TabRow.DragFormat)
                 ? DragDropEffects.Move : DragDropEffects.None;
             e.Handled = true;
         }
 
         private void OnDrop(object sender, DragEventArgs e)
         {
-            if (e.Data.GetData("MRemoteWin.Session") is Guid id &&
+            if (e.Data.GetData(TabRow.DragFormat) is Guid id &&
                 PanelOf(sender) is { } panel)
                 Vm?.MoveTab(id, panel);
             e.Handled = true;
