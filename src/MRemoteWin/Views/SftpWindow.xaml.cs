@@ -73,10 +73,10 @@ public partial class SftpWindow : AppWindow
             _process?.Dispose();
             StopAskPass();
         };
-        Controls();
+        UpdateControls();
     }
 
-    private void Controls()
+    private void UpdateControls()
     {
         if (_closed) return;
         QueueEmpty.Visibility = _jobs.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -113,7 +113,7 @@ public partial class SftpWindow : AppWindow
         StopAskPass();
         _connecting = _connected = false;
         Status.Text = Strings.SftpCancelled;
-        Controls();
+        UpdateControls();
     }
 
     /// <summary>Open the transport, authenticate and take over one connection's list.</summary>
@@ -143,7 +143,7 @@ public partial class SftpWindow : AppWindow
 
         _connecting = true;
         Status.Text = Strings.SftpConnecting;
-        Controls();
+        UpdateControls();
         try
         {
             var exe = Path.Combine(AppContext.BaseDirectory, "ssh", "ssh.exe");
@@ -201,7 +201,7 @@ public partial class SftpWindow : AppWindow
             Status.Text = Strings.SftpReady;
             // A reconnect can pick up where the previous connection's queue stood.
             _queue.Resume();
-            Controls();
+            UpdateControls();
             StartQueue();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
@@ -215,7 +215,7 @@ public partial class SftpWindow : AppWindow
             // The status points to the log for why: ssh's last words, kept by SftpProcess.
             Logging.AppLog.Store.Add(LogLevel.Error, LogSource.Connection, ex.Message, _item.Id, _item.Name);
             Status.Text = Strings.SftpConnectFailed;
-            Controls();
+            UpdateControls();
         }
 
         string? PasswordIfTrusted() => _store.VaultUnlocked
@@ -227,7 +227,7 @@ public partial class SftpWindow : AppWindow
         if (!_connected || Busy || _process is not { } process) return;
         _browsing = true;
         var attempt = _generation;
-        Controls();
+        UpdateControls();
         try
         {
             var (directory, entries) = await Task.Run(() =>
@@ -250,7 +250,7 @@ public partial class SftpWindow : AppWindow
         }
         finally
         {
-            if (!_closed && attempt == _generation) { _browsing = false; Controls(); }
+            if (!_closed && attempt == _generation) { _browsing = false; UpdateControls(); }
         }
     }
 
@@ -266,7 +266,7 @@ public partial class SftpWindow : AppWindow
             if (views.GetValueOrDefault(job.Id) is { } view) view.Update(job);
             else _jobs.Add(new SftpJobView(job));
         }
-        Controls();
+        UpdateControls();
     }
 
     /// Asking on the worker thread must reach the UI, and a close must not leave it waiting.
@@ -281,7 +281,7 @@ public partial class SftpWindow : AppWindow
         if (!_queue.Jobs.Any(j => j.State == SftpJobState.Queued) || _queue.Paused) return;
         _working = true;
         var attempt = _generation;
-        Controls();
+        UpdateControls();
         try
         {
             await Task.Run(async () =>
@@ -392,7 +392,7 @@ public partial class SftpWindow : AppWindow
     }
 
     private void OnFileDoubleClick(object sender, MouseButtonEventArgs e) => OnOpenFolder(sender, e);
-    private void OnSelection(object sender, SelectionChangedEventArgs e) => Controls();
+    private void OnSelection(object sender, SelectionChangedEventArgs e) => UpdateControls();
 
     private async void OnPathKey(object sender, KeyEventArgs e)
     {
