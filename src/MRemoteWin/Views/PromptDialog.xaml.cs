@@ -44,7 +44,7 @@ namespace MRemoteWin.Views
             {
                 dialog.IconBox.Visibility = Visibility.Visible;
                 dialog.IconBox.SetResourceReference(Border.BackgroundProperty, "ConnectingBrush");
-                dialog.IconGlyph.Text = "\uE7BA"; // ErrorBadge16
+                dialog.IconGlyph.Text = "\uE7BA"; // Warning
             }
 
             dialog.Heading.Text = heading;
