@@ -7,7 +7,7 @@ namespace MRemoteWin.Core;
 
 /// <summary>
 /// Helper side of the SSH_ASKPASS protocol: connects to the manager's pipe, asks once
-/// and waits for the answer. Used by MRemoteWin.AskPass.exe.
+/// and waits for the answer. Used by mrm-askpass.exe.
 /// </summary>
 public static class AskPassClient
 {
