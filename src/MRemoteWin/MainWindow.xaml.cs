@@ -58,13 +58,13 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             Logging.AppLog.LevelFilter, Logging.AppLog.Verbose,
             Logging.AppLog.SetLevelFilter, Logging.AppLog.SetVerbose,
             Logging.AppLog.ExportInfo);
-        var guiHost = new Dialogs(() => this, () => _vm.Store);
+        var dialogs = new Dialogs(() => this, () => _vm.Store);
         var updateEndpoint = Environment.GetEnvironmentVariable("MRM_UPDATE_URL");
         var feed = Updates.VelopackFeed.Create(Updates.UpdatePolicy.Source(updateEndpoint));
-        var updates = new Updates.UpdateChecker(feed, guiHost,
+        var updates = new Updates.UpdateChecker(feed, dialogs,
             Updates.UpdatePolicy.ShouldCheck(feed.IsInstalled, paths.IsTestStore, updateEndpoint),
             paths.SettingsPath, Logging.AppLog.Store, () => Dispatcher.BeginInvoke(Close));
-        _vm = new MainViewModel(store, guiHost, Logging.AppLog.Store, logs, history,
+        _vm = new MainViewModel(store, dialogs, Logging.AppLog.Store, logs, history,
             // Read each time the dialog opens, so a toggle flipped from the title bar agrees.
             () => SettingsOptions(), updates,
             paths.IsTestStore ? null : paths.SettingsPath);
