@@ -271,7 +271,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             // Docked with the list collapsed: re-expand it so the log is visible at all.
             ToggleDocked();
         }
-        _vm.SidebarPane = "logs";
+        _vm.SidebarPane = MainViewModel.LogsPane;
         _vm.Logs.ShowConnection(connectionId);
     }
 

@@ -169,7 +169,7 @@ public sealed partial class PropertiesViewModel : ObservableObject {
     public bool InheritPassword { get => _copy?.InheritPassword ?? false; set { Apply(i => i.InheritPassword = value); RefreshPassword(); } }
     public RdpResolution Resolution { get => _copy?.Rdp.Resolution ?? RdpResolution.Fit; set => Apply(i => i.Rdp.Resolution = value); }
     public int ColorDepth { get => _copy?.Rdp.ColorDepth ?? 32; set => Apply(i => i.Rdp.ColorDepth = value); }
-    public uint KeyboardLayout { get => _copy?.Rdp.KeyboardLayout ?? 0x0000041F; set => Apply(i=>i.Rdp.KeyboardLayout=value); }
+    public uint KeyboardLayout { get => _copy?.Rdp.KeyboardLayout ?? KeyboardLayouts.Default; set => Apply(i=>i.Rdp.KeyboardLayout=value); }
     public bool RedirectClipboard { get => _copy?.Rdp.RedirectClipboard ?? false; set => Apply(i => i.Rdp.RedirectClipboard = value); }
     /// <summary>0 = play here, 1 = play on remote computer, 2 = off.</summary>
     public int SoundMode { get => _copy is null || _copy.Rdp.RedirectSound ? 0 : _copy.Rdp.SoundAtRemote ? 1 : 2; set => Apply(i => { i.Rdp.RedirectSound = value == 0; i.Rdp.SoundAtRemote = value == 1; }); }

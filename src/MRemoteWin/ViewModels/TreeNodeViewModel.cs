@@ -67,7 +67,7 @@ public sealed class TreeNodeViewModel : ObservableObject
     public bool IsPlainFolder => _isFolder && _icon is null;
 
     /// <summary>The symbol for a folder, or for a connection of the given protocol.</summary>
-    public static string GlyphFor(bool isFolder, ConnectionProtocol proto) => isFolder ? "\uE8B7" : proto switch
+    public static string GlyphFor(bool isFolder, ConnectionProtocol proto) => isFolder ? ItemLook.FolderGlyph : proto switch
     {
         ConnectionProtocol.RDP => "\uE7F4",
         ConnectionProtocol.SSH1 or ConnectionProtocol.SSH2 or ConnectionProtocol.Telnet => "\uE756",
