@@ -446,11 +446,10 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         var fit = saved.ClampTo(
             SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop,
             SystemParameters.VirtualScreenWidth, SystemParameters.VirtualScreenHeight);
-        var (left, top, width, height) = (fit.Left, fit.Top, fit.Width, fit.Height);
-        Left = left;
-        Top = top;
-        Width = width;
-        Height = height;
+        Left = fit.Left;
+        Top = fit.Top;
+        Width = fit.Width;
+        Height = fit.Height;
         WindowStartupLocation = WindowStartupLocation.Manual;
         if (fit.Maximized) WindowState = WindowState.Maximized;
         TreeColumn.Width = new(fit.TreeWidth);

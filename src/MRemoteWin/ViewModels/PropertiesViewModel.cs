@@ -76,7 +76,7 @@ public sealed partial class PropertiesViewModel : ObservableObject {
     public string BulkDomain { get => View.Domain.Value ?? ""; set => ApplyBulk(new BulkChange(Domain: value)); }
     public bool BulkDomainMixed => IsBulk && View.Domain.Mixed;
     public string BulkDomainHint => BulkDomainMixed ? Strings.Mixed : "";
-    public string BulkPanel { get => View.Panel.Value ?? ""; set { var p = PanelName.Normalize(value); ApplyBulk(new BulkChange(Panel: p)); } }
+    public string BulkPanel { get => View.Panel.Value ?? ""; set => ApplyBulk(new BulkChange(Panel: PanelName.Normalize(value))); }
     public bool BulkPanelMixed => IsBulk && View.Panel.Mixed;
     public string BulkPanelHint => BulkPanelMixed ? Strings.Mixed : "";
     public string BulkPortText {
@@ -89,8 +89,7 @@ public sealed partial class PropertiesViewModel : ObservableObject {
         get => !IsBulk || View.Proto.Mixed ? null : View.Proto.Value;
         set {
             if (value is { } v) {
-                ConnectionProtocol? p = v;
-                ApplyBulk(new BulkChange(Proto: p));
+                ApplyBulk(new BulkChange(Proto: v));
             }
         }
     }
