@@ -28,12 +28,11 @@ public sealed class MainViewModel : ObservableObject
     {
         _updates = updates;
         _settings = settings ?? (() => new SettingsOptions(LanguageChoice.System, LanguageChoice.System, _ => { },
-                                                          ThemeChoice.System, _ => { }, () => { },
-                                                          null, false, false, null));
+                                                          ThemeChoice.System, _ => { }, () => { }));
         Store = store;
         _dialogs = dialogs;
         _history = history ?? new FileHistory(null);
-        _log = log ?? new LogStore(null, 5000, 7, 4000000, null, null);
+        _log = log ?? new LogStore(null);
 
         Tree = new TreeViewModel(store);
         Properties = new PropertiesViewModel(store);
