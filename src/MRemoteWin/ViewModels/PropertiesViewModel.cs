@@ -45,7 +45,7 @@ public sealed partial class PropertiesViewModel : ObservableObject {
         new Option<int>(0, Strings.SoundHere), new Option<int>(1, Strings.SoundRemote), new Option<int>(2, Strings.SoundOff)
     };
     public static IReadOnlyList<Option<uint>> KeyboardLayoutOptions { get; } =
-        KeyboardLayouts.All.Select(k => new Option<uint>((uint)k, KeyboardLayouts.Title(k))).ToList();
+        KeyboardLayouts.All.Select(k => new Option<uint>(k, KeyboardLayouts.Title(k))).ToList();
     public void Load(Guid? id) => Load(id is { } g ? [g] : Array.Empty<Guid>(), id);
     public void Load(IReadOnlyList<Guid> ids, Guid? primary) {
         _bulk = BulkEdit.Connections(_store.Items, ids).Count > 1 ? ids.ToList() : [];
