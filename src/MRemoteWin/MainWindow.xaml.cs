@@ -58,13 +58,13 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             Logging.AppLog.LevelFilter, Logging.AppLog.Verbose,
             Logging.AppLog.SetLevelFilter, Logging.AppLog.SetVerbose,
             Logging.AppLog.ExportInfo);
-        var guiHost = new Dialogs(() => this, () => _vm.Store);
+        var dialogs = new Dialogs(() => this, () => _vm.Store);
         var updateEndpoint = Environment.GetEnvironmentVariable("MRM_UPDATE_URL");
         var feed = Updates.VelopackFeed.Create(Updates.UpdatePolicy.Source(updateEndpoint));
-        var updates = new Updates.UpdateChecker(feed, guiHost,
+        var updates = new Updates.UpdateChecker(feed, dialogs,
             Updates.UpdatePolicy.ShouldCheck(feed.IsInstalled, paths.IsTestStore, updateEndpoint),
             paths.SettingsPath, Logging.AppLog.Store, () => Dispatcher.BeginInvoke(Close));
-        _vm = new MainViewModel(store, guiHost, Logging.AppLog.Store, logs, history,
+        _vm = new MainViewModel(store, dialogs, Logging.AppLog.Store, logs, history,
             // Read each time the dialog opens, so a toggle flipped from the title bar agrees.
             () => SettingsOptions(), updates,
             paths.IsTestStore ? null : paths.SettingsPath);
@@ -271,7 +271,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             // Docked with the list collapsed: re-expand it so the log is visible at all.
             ToggleDocked();
         }
-        _vm.SidebarPane = "logs";
+        _vm.SidebarPane = MainViewModel.LogsPane;
         _vm.Logs.ShowConnection(connectionId);
     }
 
@@ -446,11 +446,10 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         var fit = saved.ClampTo(
             SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop,
             SystemParameters.VirtualScreenWidth, SystemParameters.VirtualScreenHeight);
-        var (left, top, width, height) = (fit.Left, fit.Top, fit.Width, fit.Height);
-        Left = left;
-        Top = top;
-        Width = width;
-        Height = height;
+        Left = fit.Left;
+        Top = fit.Top;
+        Width = fit.Width;
+        Height = fit.Height;
         WindowStartupLocation = WindowStartupLocation.Manual;
         if (fit.Maximized) WindowState = WindowState.Maximized;
         TreeColumn.Width = new(fit.TreeWidth);

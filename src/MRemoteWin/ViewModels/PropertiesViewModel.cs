@@ -45,7 +45,7 @@ public sealed partial class PropertiesViewModel : ObservableObject {
         new Option<int>(0, Strings.SoundHere), new Option<int>(1, Strings.SoundRemote), new Option<int>(2, Strings.SoundOff)
     };
     public static IReadOnlyList<Option<uint>> KeyboardLayoutOptions { get; } =
-        KeyboardLayouts.All.Select(k => new Option<uint>((uint)k, KeyboardLayouts.Title(k))).ToList();
+        KeyboardLayouts.All.Select(k => new Option<uint>(k, KeyboardLayouts.Title(k))).ToList();
     public void Load(Guid? id) => Load(id is { } g ? [g] : Array.Empty<Guid>(), id);
     public void Load(IReadOnlyList<Guid> ids, Guid? primary) {
         _bulk = BulkEdit.Connections(_store.Items, ids).Count > 1 ? ids.ToList() : [];
@@ -76,7 +76,7 @@ public sealed partial class PropertiesViewModel : ObservableObject {
     public string BulkDomain { get => View.Domain.Value ?? ""; set => ApplyBulk(new BulkChange(Domain: value)); }
     public bool BulkDomainMixed => IsBulk && View.Domain.Mixed;
     public string BulkDomainHint => BulkDomainMixed ? Strings.Mixed : "";
-    public string BulkPanel { get => View.Panel.Value ?? ""; set { var p = PanelName.Normalize(value); ApplyBulk(new BulkChange(Panel: p)); } }
+    public string BulkPanel { get => View.Panel.Value ?? ""; set => ApplyBulk(new BulkChange(Panel: PanelName.Normalize(value))); }
     public bool BulkPanelMixed => IsBulk && View.Panel.Mixed;
     public string BulkPanelHint => BulkPanelMixed ? Strings.Mixed : "";
     public string BulkPortText {
@@ -89,8 +89,7 @@ public sealed partial class PropertiesViewModel : ObservableObject {
         get => !IsBulk || View.Proto.Mixed ? null : View.Proto.Value;
         set {
             if (value is { } v) {
-                ConnectionProtocol? p = v;
-                ApplyBulk(new BulkChange(Proto: p));
+                ApplyBulk(new BulkChange(Proto: v));
             }
         }
     }
@@ -169,7 +168,7 @@ public sealed partial class PropertiesViewModel : ObservableObject {
     public bool InheritPassword { get => _copy?.InheritPassword ?? false; set { Apply(i => i.InheritPassword = value); RefreshPassword(); } }
     public RdpResolution Resolution { get => _copy?.Rdp.Resolution ?? RdpResolution.Fit; set => Apply(i => i.Rdp.Resolution = value); }
     public int ColorDepth { get => _copy?.Rdp.ColorDepth ?? 32; set => Apply(i => i.Rdp.ColorDepth = value); }
-    public uint KeyboardLayout { get => _copy?.Rdp.KeyboardLayout ?? 0x0000041F; set => Apply(i=>i.Rdp.KeyboardLayout=value); }
+    public uint KeyboardLayout { get => _copy?.Rdp.KeyboardLayout ?? KeyboardLayouts.Default; set => Apply(i=>i.Rdp.KeyboardLayout=value); }
     public bool RedirectClipboard { get => _copy?.Rdp.RedirectClipboard ?? false; set => Apply(i => i.Rdp.RedirectClipboard = value); }
     /// <summary>0 = play here, 1 = play on remote computer, 2 = off.</summary>
     public int SoundMode { get => _copy is null || _copy.Rdp.RedirectSound ? 0 : _copy.Rdp.SoundAtRemote ? 1 : 2; set => Apply(i => { i.Rdp.RedirectSound = value == 0; i.Rdp.SoundAtRemote = value == 1; }); }
