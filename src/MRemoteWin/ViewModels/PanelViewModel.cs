@@ -1,7 +1,7 @@
 namespace MRemoteWin.ViewModels;
 
 /// <summary>
-/// VM of a single panel in the toolbox
+/// VM of a single session panel in the panel strip
 /// </summary>
 public sealed class PanelViewModel : ObservableObject
 {
@@ -20,7 +20,7 @@ public sealed class PanelViewModel : ObservableObject
     public string Name { get; }
 
     /// <summary>
-    /// How many hits have been found in the panel
+    /// How many sessions the panel holds
     /// </summary>
     public int Count { get => _count; set => Set(ref _count, value); }
 
