@@ -22,9 +22,10 @@ public sealed class Backups(string directory, int keepPerFile = 5)
     {
         if (!File.Exists(path)) return null;
         System.IO.Directory.CreateDirectory(Directory);
-        var copy = StampedFiles.NewPath(Directory, Prefix(path), DateTimeOffset.Now, ".bak");
+        var now = DateTime.Now;
+        var copy = StampedFiles.NewPath(Directory, Prefix(path), now, ".bak");
         File.Copy(path, copy);
-        File.SetLastWriteTime(copy, DateTime.Now); // a copy keeps its source's time; Taken is when it was made
+        File.SetLastWriteTime(copy, now); // a copy keeps its source's time; Taken is when it was made
         foreach (var old in List(path).Skip(keepPerFile)) File.Delete(old.Path);
         return new BackupEntry(copy, path, File.GetLastWriteTime(copy));
     }
